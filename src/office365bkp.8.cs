@@ -7,10 +7,8 @@ using System.Reflection;
 using Microsoft.Exchange.WebServices.Data;
 using System.Xml;
 using System.Text;
-using RM.Library;
 
 using System.Management.Automation;
-using ExchangeMigrationHandling;
 
 
 

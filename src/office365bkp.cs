@@ -14,10 +14,210 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Exchange.WebServices.Data;
 using System.Collections.ObjectModel;
 using System.Net.Mail;
+using System.Collections.Generic;
+using System.Xml;
 namespace office365lib
 {
+    /// <summary>
+    /// The contact fields that ImportContactDetail records from a vCard for CreateContact.
+    /// </summary>
+    public enum ContactSchemaProperties
+    {
+        DisplayName, CompanyName, Department, EmailAddress1, EmailAddress2, EmailAddress3,
+        BusinessPhone, HomePhone, MobilePhone, BusinessAddress, HomeAddress, OfficeLocation
+    }
+
     public partial class office365bkp
     {
+        // Error limit every export loop checks before a page; writemailbytearray sets nErrorcount
+        // to 5001 on a full disk so that it passes the limit.
+        public static int nErrorcount;
+        public static int nCount = 5000;
+        public static int itemnumber, errornumber, zipcount;
+        // The rollover code names the first extra archive part _1.
+        public static int countzip = 1;
+        public static bool bzipdivide;
+        public static long Totalitems;
+        public static string inipath = "", destination_temp = "", inc_status = "", sTotalfilepath = "", splitfolderpath = "", splitfoldercontent = "", filepath_trace = "";
+        // Entry name or folder path to item id or folder class; written to Metadata.dat.
+        public static System.Collections.Hashtable Guid_hash = new System.Collections.Hashtable();
+        // The same map, handed in by the caller for a restore.
+        public static System.Collections.Hashtable Guid_restore = new System.Collections.Hashtable();
+        // Folder path to Folder, for the restore.
+        public static System.Collections.Hashtable folderhash = new System.Collections.Hashtable();
+
+        private static int GetPrivateProfileString(string section, string key, string def, System.Text.StringBuilder retVal, int size, string filePath)
+        {
+            return Win32.Kernel32.GetPrivateProfileString(section, key, def, retVal, size, filePath);
+        }
+        private static bool WritePrivateProfileString(string section, string key, string val, string filePath)
+        {
+            return Win32.Kernel32.WritePrivateProfileString(section, key, val, filePath);
+        }
+        /// <summary>
+        /// Records a vCard line that uploaditemcontact does not handle itself. ORG holds
+        /// company;department, an e-mail address takes the first free slot, and an address keeps
+        /// the value as read (PO box;extended;street;city;region;postal code;country). Other keys
+        /// are left alone.
+        /// </summary>
+        private static void ImportContactDetail(Dictionary<ContactSchemaProperties, string> details, string key, string value, System.IO.StreamReader reader)
+        {
+            if (key == "FN" || key.StartsWith("FN;"))
+            {
+                details[ContactSchemaProperties.DisplayName] = value;
+            }
+            else if (key.StartsWith("ORG"))
+            {
+                string[] org = value.Split(';');
+                details[ContactSchemaProperties.CompanyName] = org[0];
+                if (org.Length > 1)
+                    details[ContactSchemaProperties.Department] = org[1];
+            }
+            else if (key.StartsWith("EMAIL"))
+            {
+                foreach (ContactSchemaProperties slot in new[] { ContactSchemaProperties.EmailAddress1, ContactSchemaProperties.EmailAddress2, ContactSchemaProperties.EmailAddress3 })
+                {
+                    if (!details.ContainsKey(slot))
+                    {
+                        details[slot] = value;
+                        break;
+                    }
+                }
+            }
+            else if (key.StartsWith("TEL;TYPE=") && !key.Contains("FAX"))
+            {
+                if (key.StartsWith("TEL;TYPE=WORK"))
+                    details[ContactSchemaProperties.BusinessPhone] = value;
+                else if (key.StartsWith("TEL;TYPE=HOME"))
+                    details[ContactSchemaProperties.HomePhone] = value;
+                else if (key.StartsWith("TEL;TYPE=CELL"))
+                    details[ContactSchemaProperties.MobilePhone] = value;
+            }
+            else if (key.StartsWith("ADR;TYPE=WORK"))
+            {
+                details[ContactSchemaProperties.BusinessAddress] = value;
+            }
+            else if (key.StartsWith("ADR;TYPE=HOME"))
+            {
+                details[ContactSchemaProperties.HomeAddress] = value;
+            }
+            else if (key.StartsWith("X-MS-OFFICE"))
+            {
+                details[ContactSchemaProperties.OfficeLocation] = value;
+            }
+        }
+
+        /// <summary>
+        /// Sets on the contact what ImportContactDetail recorded and what the .vcfprop XML of
+        /// Exportindividualcontact holds, then saves it as uploaditemtask does: into Contacts and
+        /// on to Deleted Items when deleteditems, otherwise into folder, or as an update when the
+        /// contact was bound from Guid_restore.
+        /// </summary>
+        private static void CreateContact(ExchangeService service, Dictionary<ContactSchemaProperties, string> details, FolderId folder, ref Contact contact, string zipfilename, string contactprop, bool deleteditems)
+        {
+            string value;
+            if (details.TryGetValue(ContactSchemaProperties.DisplayName, out value))
+                contact.DisplayName = value;
+            if (details.TryGetValue(ContactSchemaProperties.CompanyName, out value))
+                contact.CompanyName = value;
+            if (details.TryGetValue(ContactSchemaProperties.Department, out value))
+                contact.Department = value;
+            if (details.TryGetValue(ContactSchemaProperties.EmailAddress1, out value))
+                contact.EmailAddresses[EmailAddressKey.EmailAddress1] = value;
+            if (details.TryGetValue(ContactSchemaProperties.EmailAddress2, out value))
+                contact.EmailAddresses[EmailAddressKey.EmailAddress2] = value;
+            if (details.TryGetValue(ContactSchemaProperties.EmailAddress3, out value))
+                contact.EmailAddresses[EmailAddressKey.EmailAddress3] = value;
+            if (details.TryGetValue(ContactSchemaProperties.BusinessPhone, out value))
+                contact.PhoneNumbers[PhoneNumberKey.BusinessPhone] = value;
+            if (details.TryGetValue(ContactSchemaProperties.HomePhone, out value))
+                contact.PhoneNumbers[PhoneNumberKey.HomePhone] = value;
+            if (details.TryGetValue(ContactSchemaProperties.MobilePhone, out value))
+                contact.PhoneNumbers[PhoneNumberKey.MobilePhone] = value;
+            if (details.TryGetValue(ContactSchemaProperties.BusinessAddress, out value))
+                contact.PhysicalAddresses[PhysicalAddressKey.Business] = ContactAddress(value);
+            if (details.TryGetValue(ContactSchemaProperties.HomeAddress, out value))
+                contact.PhysicalAddresses[PhysicalAddressKey.Home] = ContactAddress(value);
+            if (contactprop.Length > 0)
+            {
+                try
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.LoadXml(contactprop);
+                    foreach (XmlNode cn in doc.DocumentElement.ChildNodes)
+                    {
+                        if (cn.InnerText.Length == 0)
+                            continue;
+                        if (cn.Name == "yomigivenname")
+                            contact.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x802C, MapiPropertyType.String), cn.InnerText);
+                        else if (cn.Name == "yomisurname")
+                            contact.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x802D, MapiPropertyType.String), cn.InnerText);
+                        else if (cn.Name == "hobby")
+                            contact.SetExtendedProperty(new ExtendedPropertyDefinition(0x3A43, MapiPropertyType.String), cn.InnerText);
+                        else if (cn.Name == "school")
+                            contact.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x80E9, MapiPropertyType.String), cn.InnerText);
+                        else if (cn.Name == "location")
+                            contact.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Appointment, 0x8208, MapiPropertyType.String), cn.InnerText);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Write_trace("Error in contact properties " + zipfilename + " " + ex.ToString());
+                }
+            }
+            if (deleteditems)
+            {
+                try
+                {
+                    contact.Save(WellKnownFolderName.Contacts);
+                    contact.Delete(DeleteMode.MoveToDeletedItems);
+                }
+                catch (Exception ex)
+                {
+                    Write_trace("Deleted items contact creation Error" + ex.ToString());
+                }
+                return;
+            }
+            try
+            {
+                contact.Save(folder);
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    contact.Update(ConflictResolutionMode.AutoResolve);
+                }
+                catch (Exception)
+                {
+                    Write_trace("Error in CreateContact " + ex.ToString());
+                }
+            }
+        }
+
+        // PO box;extended;street;city;region;postal code;country
+        private static PhysicalAddressEntry ContactAddress(string value)
+        {
+            string[] parts = value.Split(';');
+            PhysicalAddressEntry entry = new PhysicalAddressEntry();
+            if (parts.Length >= 7)
+            {
+                entry.Street = parts[2];
+                entry.City = parts[3];
+                entry.State = parts[4];
+                entry.PostalCode = parts[5];
+                entry.CountryOrRegion = parts[6];
+            }
+            return entry;
+        }
+
+        /// <summary>
+        /// Records the machine's time zone under [Backup] TimeZone in inipath.
+        /// </summary>
+        public static void settimezone()
+        {
+            WritePrivateProfileString("Backup", "TimeZone", TimeZoneInfo.Local.Id, inipath);
+        }
         /// <summary>
         /// Backs up one folder and everything below it. parentfoler is the folder's path relative
         /// to destination. It serves both as the output location for this folder's items and as the

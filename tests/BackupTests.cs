@@ -1,0 +1,53 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Exchange.WebServices.Data;
+using office365lib;
+using Xunit;
+
+namespace tests
+{
+    public class BackupTests
+    {
+        [Fact]
+        public void FullBackupArchivesEveryFolderWithItsItems()
+        {
+            using (Mailbox box = new Mailbox())
+            {
+                Folder inbox = box.Folder(WellKnownFolderName.Inbox);
+                EmailMessage hello = box.AddMessage(inbox.Id, "Hello");
+                Folder projects = box.AddFolder(inbox, "Projects");
+                box.AddMessage(projects.Id, "Plan");
+                Appointment meeting = new Appointment(box.Service) { Subject = "Review", Start = new DateTime(2026, 12, 18, 9, 0, 0) };
+                meeting.RequiredAttendees.Add("ann@example.com");
+                meeting.Save(WellKnownFolderName.Calendar);
+                Contact contact = new Contact(box.Service) { Subject = "Ann Lee", GivenName = "Ann", Surname = "Lee" };
+                contact.Save(WellKnownFolderName.Contacts);
+                new Task(box.Service) { Subject = "Report" }.Save(WellKnownFolderName.Tasks);
+
+                box.Backup();
+
+                Dictionary<string, string> entries = Mailbox.Entries(box.Destination);
+                Assert.Equal("IPF.Note", entries["Inbox/fldcls.txt"]);
+                Assert.Equal("IPF.Note", entries["Inbox/Projects/fldcls.txt"]);
+                Assert.Equal("IPF.Appointment", entries["Calendar/fldcls.txt"]);
+                Assert.Contains(entries.Keys, k => k.StartsWith("Inbox/Hello-") && k.EndsWith(".eml"));
+                Assert.Contains(entries.Keys, k => k.StartsWith("Inbox/Projects/Plan-") && k.EndsWith(".eml"));
+                string review = entries.Keys.Single(k => k.StartsWith("Calendar/Review-") && k.EndsWith(".ics"));
+                Assert.Contains("Required =;ann@example.com", entries[review.Replace(".ics", ".attendee")]);
+                Assert.Contains(entries.Keys, k => k.StartsWith("Contacts/Ann Lee-") && k.EndsWith(".vcf"));
+                Assert.Contains(entries.Keys, k => k.StartsWith("Tasks/Report-") && k.EndsWith(".taskprop"));
+
+                Assert.Equal("1", box.Ini("Backup", "Count"));
+                Assert.NotNull(box.Ini("Sync", "Inbox"));
+                Assert.NotNull(box.Ini("Sync", "Inbox\bProjects"));
+                Hashtable metadata = Mailbox.Metadata(box.SetFolder + "/mail.linc", "Metadata.dat");
+                string helloEntry = entries.Keys.Single(k => k.StartsWith("Inbox/Hello-"));
+                Assert.Equal(hello.Id.UniqueId, metadata[helloEntry]);
+                Assert.Equal(meeting.Id.UniqueId, metadata[review]);
+            }
+        }
+    }
+}
