@@ -579,7 +579,7 @@ namespace office365lib
 
                             Exportindividualcontact(ref service, item, ref props, destination_folder, folderpath, ref error);
                         }
-                        else if (itemclass.ToLower().Contains("ipm.task"))
+                        else if (itemclass.ToLower().Contains("ipm.task") && !itemclass.ToLower().Contains("ipm.taskrequest"))
                         {
                             //if item type is task
                             Exportindividualtask(ref service, item, ref props, destination_folder, folderpath, ref error);

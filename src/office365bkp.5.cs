@@ -212,7 +212,7 @@ namespace office365lib
                             }
 
                             //Task backup
-                            else if (itemclass.ToLower().Contains("ipm.task"))
+                            else if (itemclass.ToLower().Contains("ipm.task") && !itemclass.ToLower().Contains("ipm.taskrequest"))
                             {
                                 Exportindividualtask(ref service, eitem, ref itemProps, destination_folder, folder.DisplayName, ref error);
 

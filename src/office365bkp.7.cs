@@ -141,8 +141,8 @@ namespace office365lib
                             itemclass = item.Item.ItemClass;
                             // The class is matched by lower-case substring, and the first branch
                             // that matches wins. For example, "IPM.Note.Custom" reaches the mail
-                            // branch, and any class containing "ipm.task" is taken by the task
-                            // branch before the later branches are tested.
+                            // branch, and a class containing "ipm.task" is taken by the task
+                            // branch unless it is a task request, which has a branch of its own.
                             if (itemclass.ToLower().Contains("ipm.stickynote"))
                             {
                                 try
@@ -171,7 +171,7 @@ namespace office365lib
                                 itemproperty = new PropertySet(ItemSchema.MimeContent, ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
                                 Exportindividualcontact(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
-                            else if (itemclass.ToLower().Contains("ipm.task"))
+                            else if (itemclass.ToLower().Contains("ipm.task") && !itemclass.ToLower().Contains("ipm.taskrequest"))
                             {
                                 Exportindividualtask(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
@@ -250,15 +250,15 @@ namespace office365lib
                     errornumber = 0;
                     try
                     {
-                        // The child's display name is appended to parentfolderdisplay itself,
-                        // after a '/' if one is missing. The variable is not reset between
-                        // children, so each later child's path is built on top of what earlier
-                        // iterations left in it.
-                        if (!parentfolderdisplay.EndsWith("/"))
+                        // The child's path is parentfolderdisplay, a '/' if one is missing, and
+                        // the child's display name, kept in a variable of its own so that every
+                        // sibling starts from the same parent path.
+                        string childfolderdisplay = parentfolderdisplay;
+                        if (!childfolderdisplay.EndsWith("/"))
                         {
-                            parentfolderdisplay = parentfolderdisplay + "/";
+                            childfolderdisplay = childfolderdisplay + "/";
                         }
-                        parentfolderdisplay = parentfolderdisplay + childFolder.DisplayName;
+                        childfolderdisplay = childfolderdisplay + childFolder.DisplayName;
                         string folerclas = "";
                         try
                         {
@@ -278,16 +278,16 @@ namespace office365lib
                         {
                             // The folder entry is written to the destination before the recursive
                             // call; a failure there is ignored and the export still runs.
-                            write_todestination(destination_folder, parentfolderdisplay, folerclas);
+                            write_todestination(destination_folder, childfolderdisplay, folerclas);
                         }
                         catch (System.Exception) { }
 
-                        Write_trace("Entered backup mails for folder" + parentfolderdisplay);
+                        Write_trace("Entered backup mails for folder" + childfolderdisplay);
                         // The recursive call resets itemnumber itself, so the trace that follows
                         // reports the child folder's count.
-                        recursiveExportFolders(ref service, childFolder, destination_folder, parentfolderdisplay, ref error);
+                        recursiveExportFolders(ref service, childFolder, destination_folder, childfolderdisplay, ref error);
                         Write_trace("items backedup " + itemnumber.ToString());
-                        Write_trace("Completed backup mails for folder" + parentfolderdisplay);
+                        Write_trace("Completed backup mails for folder" + childfolderdisplay);
                     }
                     catch (Exception ex)
                     {

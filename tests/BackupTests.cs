@@ -49,5 +49,38 @@ namespace tests
                 Assert.Equal(meeting.Id.UniqueId, metadata[review]);
             }
         }
+
+        [Fact]
+        public void SiblingSubfoldersKeepTheirOwnPaths()
+        {
+            using (Mailbox box = new Mailbox())
+            {
+                Folder projects = box.AddFolder(box.Folder(WellKnownFolderName.Inbox), "Projects");
+                box.AddMessage(box.AddFolder(projects, "Alpha").Id, "First");
+                box.AddMessage(box.AddFolder(projects, "Beta").Id, "Second");
+
+                box.Backup();
+
+                Dictionary<string, string> entries = Mailbox.Entries(box.Destination);
+                Assert.Contains(entries.Keys, k => k.StartsWith("Inbox/Projects/Alpha/First-"));
+                Assert.Contains(entries.Keys, k => k.StartsWith("Inbox/Projects/Beta/Second-"));
+                Assert.Contains("Inbox/Projects/Beta/fldcls.txt", entries.Keys);
+                Assert.DoesNotContain(entries.Keys, k => k.StartsWith("Inbox/Projects/Alpha/Beta"));
+                Assert.NotNull(box.Ini("Sync", "Inbox\bProjects\bBeta"));
+            }
+        }
+
+        [Fact]
+        public void TaskRequestIsArchivedByItsOwnExporter()
+        {
+            using (Mailbox box = new Mailbox())
+            {
+                box.AddMessage(box.Folder(WellKnownFolderName.Inbox).Id, "Please review", "IPM.TaskRequest");
+
+                box.Backup();
+
+                Assert.Contains(Mailbox.Entries(box.Destination).Keys, k => k.StartsWith("Inbox/Please review-") && k.EndsWith(".taskrequest"));
+            }
+        }
     }
 }
