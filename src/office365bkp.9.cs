@@ -1079,7 +1079,7 @@ namespace office365lib
                 }
                 else if (FI_extension == ".note")
                 {
-                    uploaditemnote(ref obj_service, ref parentfolder_id, destinationfile, zipfile, "");
+                    uploaditemnote(ref obj_service, ref parentfolder_id, destinationfile, zipfile, attendee_task);
                 }
                 else if (FI_extension == ".meeting")
                 {
