@@ -82,5 +82,37 @@ namespace tests
                 Assert.Contains(Mailbox.Entries(box.Destination).Keys, k => k.StartsWith("Inbox/Please review-") && k.EndsWith(".taskrequest"));
             }
         }
+
+        [Fact]
+        public void IncrementalBackupWritesOnlyWhatChanged()
+        {
+            using (Mailbox box = new Mailbox())
+            {
+                FolderId inbox = box.Folder(WellKnownFolderName.Inbox).Id;
+                EmailMessage changed = box.AddMessage(inbox, "Draft plan");
+                box.AddMessage(inbox, "Untouched");
+                box.Backup();
+
+                box.AddMessage(inbox, "Arrived later");
+                changed.Subject = "Final plan";
+                changed.Update(ConflictResolutionMode.AutoResolve);
+                office365bkp.Guid_hash = new Hashtable();
+                box.Backup();
+
+                string linc = box.SetFolder + "/mail.linc";
+                Assert.False(File.Exists(box.SetFolder + "/mail_inc_1.ofl"));
+                Assert.False(File.Exists(box.SetFolder + "/Metadata_inc_1.dat"));
+                string archive = Path.Combine(box.Root, "mail_inc_1.ofl");
+                using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(linc))
+                    zip["mail_inc_1.ofl"].Extract(box.Root);
+                List<string> items = Mailbox.Entries(archive).Keys.Where(k => !k.EndsWith("fldcls.txt")).ToList();
+                Assert.Equal(2, items.Count);
+                Assert.Contains(items, k => k.StartsWith("Inbox/Arrived later-"));
+                Assert.Contains(items, k => k.StartsWith("Inbox/Final plan-"));
+                Assert.Equal(changed.Id.UniqueId, Mailbox.Metadata(linc, "Metadata_inc_1.dat")[items.Single(k => k.StartsWith("Inbox/Final plan-"))]);
+                Assert.Equal("2", box.Ini("Backup", "Count"));
+                Assert.Equal("\\mail_inc_1.ofl\b\\Metadata_inc_1.dat", box.Ini("Backup", "Linc"));
+            }
+        }
     }
 }
