@@ -137,7 +137,8 @@ namespace Microsoft.Exchange.WebServices.Data
             parent.Children.Add(this);
         }
 
-        public FindFoldersResults FindFolders(FolderView view) { return new FindFoldersResults(Children); }
+        // Fresh Folder objects on each call, as the server sends them; they share the stored children and items.
+        public FindFoldersResults FindFolders(FolderView view) { return new FindFoldersResults(Children.Select(f => (Folder)f.MemberwiseClone())); }
 
         public FindItemsResults<Item> FindItems(ItemView view)
         {
