@@ -100,14 +100,14 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class MessageBody
     {
-        public string Text { get; private set; }
+        internal string Text;
         public static implicit operator MessageBody(string text) { return new MessageBody { Text = text }; }
         public override string ToString() { return Text; }
     }
 
     public class EmailAddress
     {
-        public string Address { get; private set; }
+        internal string Address;
         public static implicit operator EmailAddress(string address) { return new EmailAddress { Address = address }; }
         public override string ToString() { return Address; }
     }
@@ -131,14 +131,12 @@ namespace Microsoft.Exchange.WebServices.Data
         }
     }
 
-    public class StringList : IEnumerable<string>
+    public class StringList
     {
         internal List<string> Values = new List<string>();
         public int Count { get { return Values.Count; } }
         public string this[int index] { get { return Values[index]; } }
         public void Add(string value) { Values.Add(value); }
-        public IEnumerator<string> GetEnumerator() { return Values.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class Attachment
@@ -188,7 +186,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ItemId ItemId { get; internal set; }
         public DateTime Start { get; internal set; }
-        public DateTime End { get; internal set; }
+        internal DateTime End;
     }
 
     public class OccurrenceInfoCollection

@@ -18,8 +18,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class Mailbox
     {
-        public Mailbox(string address) { Address = address; }
-        public string Address { get; private set; }
+        public Mailbox(string address) { }
     }
 
     public class ServiceId
@@ -36,9 +35,9 @@ namespace Microsoft.Exchange.WebServices.Data
     public class FolderId : ServiceId
     {
         internal FolderId(string uniqueId) { UniqueId = uniqueId; }
-        public FolderId(WellKnownFolderName folderName, Mailbox mailbox) { FolderName = folderName; Mailbox = mailbox; }
+        // The service has one mailbox, so the one named needs no lookup.
+        public FolderId(WellKnownFolderName folderName, Mailbox mailbox) { FolderName = folderName; }
         public WellKnownFolderName? FolderName { get; private set; }
-        public Mailbox Mailbox { get; private set; }
         public static implicit operator FolderId(WellKnownFolderName folderName) { return new FolderId(folderName, null); }
         public override string ToString() { return FolderName.HasValue ? FolderName.ToString() : UniqueId; }
     }
@@ -47,7 +46,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ItemView(int pageSize) : this(pageSize, 0) { }
         public ItemView(int pageSize, int offset) { PageSize = pageSize; Offset = offset; }
-        public int PageSize { get; private set; }
+        internal int PageSize;
         public int Offset { get; set; }
     }
 
@@ -92,7 +91,6 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public ChangeType ChangeType { get; internal set; }
         public Item Item { get; internal set; }
-        public ItemId ItemId { get; internal set; }
     }
 
     public class ChangeCollection<T> : IEnumerable<T>
@@ -250,13 +248,11 @@ namespace Microsoft.Exchange.WebServices.Data
             foreach (List<Change> itemChanges in latest)
             {
                 Change last = itemChanges.Last();
-                ItemChange change = new ItemChange { ItemId = new ItemId(last.ItemId) };
-                if (last.Removed)
-                    change.ChangeType = ChangeType.Delete;
-                else
+                ItemChange change = new ItemChange { ChangeType = ChangeType.Delete };
+                if (!last.Removed)
                 {
                     change.ChangeType = itemChanges.Any(c => c.Stored) ? ChangeType.Create : ChangeType.Update;
-                    change.Item = StoredItem(change.ItemId).Copy();
+                    change.Item = StoredItem(new ItemId(last.ItemId)).Copy();
                 }
                 if (!(last.Removed && itemChanges.Any(c => c.Stored)))
                     result.Changes.Add(change);

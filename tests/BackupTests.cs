@@ -41,6 +41,7 @@ namespace tests
                 Assert.Contains(entries.Keys, k => k.StartsWith("Tasks/Report-") && k.EndsWith(".taskprop"));
 
                 Assert.Equal("1", box.Ini("Backup", "Count"));
+                Assert.Equal(TimeZoneInfo.Local.Id, box.Ini("Backup", "TimeZone"));
                 Assert.NotNull(box.Ini("Sync", "Inbox"));
                 Assert.NotNull(box.Ini("Sync", "Inbox\bProjects"));
                 Hashtable metadata = Mailbox.Metadata(box.SetFolder + "/mail.linc", "Metadata.dat");

@@ -185,5 +185,29 @@ namespace tests
                 Assert.Equal(new[] { "IPF.Task", "IPF.Contact", "IPF.Note", "IPF.Note" }, new[] { filed, archive, loose, templates }.Select(f => f.FolderClass));
             }
         }
+
+        [Fact]
+        public void VcardLinesFillTheContactFields()
+        {
+            using (Mailbox box = new Mailbox())
+            {
+                File.WriteAllText(box.Root + "/ann.vcf", "BEGIN:VCARD\r\nN:Lee;Ann;;;\r\nFN:Ann Lee\r\nORG:Acme;Sales\r\nEMAIL;TYPE=INTERNET:ann@example.com\r\n" +
+                    "EMAIL;TYPE=INTERNET:ann@home.example\r\nTEL;TYPE=WORK,VOICE:100\r\nTEL;TYPE=HOME,VOICE:200\r\nTEL;TYPE=CELL:300\r\nTEL;TYPE=WORK,FAX:400\r\n" +
+                    "ADR;TYPE=WORK:;;1 Main St;Springfield;IL;62701;USA\r\nLABEL;TYPE=WORK:1 Main St\r\nX-MS-OFFICE:B12\r\nEND:VCARD\r\n");
+                Folder contacts = box.Folder(WellKnownFolderName.Contacts);
+
+                office365bkp.uploadmailitems(ref box.Service, ref contacts, box.Root + "\\ann.vcf", null, "Contacts/ann.vcf", "<root><hobby>Chess</hobby></root>");
+
+                Contact ann = (Contact)Items(box.Service, contacts.Id).Single();
+                object office, hobby;
+                ann.TryGetProperty(new ExtendedPropertyDefinition(0x3A19, MapiPropertyType.String), out office);
+                ann.TryGetProperty(new ExtendedPropertyDefinition(0x3A43, MapiPropertyType.String), out hobby);
+                PhysicalAddressEntry work = ann.PhysicalAddresses[PhysicalAddressKey.Business];
+                Assert.Equal("Ann Lee:Acme:Sales:ann@example.com:ann@home.example:100:200:300:400:1 Main St:Springfield:IL:62701:USA:B12:Chess", string.Join(":",
+                    ann.DisplayName, ann.CompanyName, ann.Department, ann.EmailAddresses[EmailAddressKey.EmailAddress1], ann.EmailAddresses[EmailAddressKey.EmailAddress2],
+                    ann.PhoneNumbers[PhoneNumberKey.BusinessPhone], ann.PhoneNumbers[PhoneNumberKey.HomePhone], ann.PhoneNumbers[PhoneNumberKey.MobilePhone],
+                    ann.PhoneNumbers[PhoneNumberKey.BusinessFax], work.Street, work.City, work.State, work.PostalCode, work.CountryOrRegion, office, hobby));
+            }
+        }
     }
 }
