@@ -9,16 +9,6 @@ namespace Win32
 {
     public static class Kernel32
     {
-        private static IniDataParser NewParser()
-        {
-            IniDataParser parser = new IniDataParser();
-            parser.Configuration.AllowDuplicateKeys = true;
-            parser.Configuration.OverrideDuplicateKeys = true;
-            parser.Configuration.SkipInvalidLines = true;
-            parser.Configuration.CommentString = ";";
-            return parser;
-        }
-
         // Puts the value, or def when the file, the section or the key is missing, into retVal,
         // cut to size - 1 characters, and returns its length.
         public static int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath)
@@ -26,7 +16,7 @@ namespace Win32
             string value = def ?? "";
             if (File.Exists(filePath))
             {
-                IniData data = NewParser().Parse(File.ReadAllText(filePath));
+                IniData data = new IniDataParser().Parse(File.ReadAllText(filePath));
                 if (data.Sections.ContainsSection(section) && data[section].ContainsKey(key))
                     value = data[section][key];
             }
@@ -40,7 +30,7 @@ namespace Win32
         // Sets the key, creating the file and the section as needed.
         public static bool WritePrivateProfileString(string section, string key, string val, string filePath)
         {
-            IniData data = File.Exists(filePath) ? NewParser().Parse(File.ReadAllText(filePath)) : new IniData();
+            IniData data = File.Exists(filePath) ? new IniDataParser().Parse(File.ReadAllText(filePath)) : new IniData();
             if (!data.Sections.ContainsSection(section))
                 data.Sections.AddSection(section);
             data[section][key] = val;
