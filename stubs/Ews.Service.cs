@@ -105,7 +105,6 @@ namespace Microsoft.Exchange.WebServices.Data
     public class Folder
     {
         internal ExchangeService Service;
-        internal Folder Parent;
         internal List<Folder> Children = new List<Folder>();
         internal List<Item> Items = new List<Item>();
 
@@ -131,7 +130,6 @@ namespace Microsoft.Exchange.WebServices.Data
                 throw new InvalidOperationException("This folder is already saved.");
             Folder parent = Bind(Service, parentFolderId);
             Id = new FolderId(Service.NewId());
-            Parent = parent;
             parent.Children.Add(this);
         }
 
