@@ -414,7 +414,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         public DateTime Start { get; set; }
-        public DateTime End { get; set; }
+        internal DateTime End;
         public AppointmentType AppointmentType { get; internal set; }
         public AttendeeCollection RequiredAttendees { get; private set; }
         public AttendeeCollection OptionalAttendees { get; private set; }
