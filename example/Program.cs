@@ -37,6 +37,11 @@ namespace example
             FolderId root = null;
             Mailbox mailbox = null;
             office365bkp.backupmailbox(ref service, ref root, ref mailbox, "user1@example.com", destination);
+            if (!File.Exists(destination))
+            {
+                Console.Error.WriteLine("No archive was written: the destination needs a backslash before the file name.");
+                return 1;
+            }
             Console.WriteLine("Archive " + destination + ":");
             using (ZipFile archive = ZipFile.Read(destination))
             {
