@@ -443,15 +443,14 @@ namespace office365lib
                     {
                         string itemclass = item.ItemClass;
 
-                        //if item type is email message
-                        if (itemclass.ToLower().Contains("ipm.note"))
+                        //if item type is sticky note
+                        if (itemclass.ToLower().Contains("ipm.stickynote"))
                         {
                             try
                             {
-                                // In this path, classes containing ipm.note go to
-                                // Exportindividualnotes with a property set that includes
-                                // MimeContent and Id. A failure is counted in nErrorcount and
-                                // recorded in error.
+                                // Sticky notes go to Exportindividualnotes with a property set
+                                // that includes MimeContent and Id. A failure is counted in
+                                // nErrorcount and recorded in error.
                                 props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass, ItemSchema.Id);
                                 Exportindividualnotes(ref service, item, ref props, destination_folder, folderpath, ref error);
                             }

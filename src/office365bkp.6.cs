@@ -574,7 +574,7 @@ namespace office365lib
                                         // Like the appointment walk, this matches substrings of
                                         // the lowercased class, so the order of checks decides
                                         // where a class goes.
-                                        if (itemClass.ToLower().Contains("ipm.note"))
+                                        if (itemClass.ToLower().Contains("ipm.stickynote"))
                                         {
                                             
                                             try

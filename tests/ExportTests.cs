@@ -87,7 +87,7 @@ namespace tests
 
                 Dictionary<string, string> entries = Mailbox.Entries(box.Destination);
                 Assert.Equal(expected, Subjects(entries, "Inbox"));
-                Assert.Equal(new[] { "P0", "P1" }, Subjects(entries, "Inbox/Projects"));
+                Assert.Equal(new[] { "Inbox/Projects/P0.eml", "Inbox/Projects/P1.eml" }, Names(box.Destination).Where(n => n.StartsWith("Inbox/Projects/P")));
             }
         }
 
@@ -101,10 +101,8 @@ namespace tests
 
                 office365bkp.Exportonbatchfailure(ref box.Service, ref folder, 2, box.Destination, "M", ref error);
 
-                // This path sends every class holding ipm.note (mail) to the sticky note exporter
-                // and IPM.StickyNote to the plain .eml branch.
-                Assert.Equal(new[] { "M/Ann Lee.vcf", "M/Ann Lee.vcfprop", "M/Mail.note", "M/Mail.noteprop", "M/Report.task",
-                    "M/Report.taskprop", "M/Review.attendee", "M/Review.ics", "M/Sticky.eml" }, Names(box.Destination));
+                Assert.Equal(new[] { "M/Ann Lee.vcf", "M/Ann Lee.vcfprop", "M/Mail.eml", "M/Report.task", "M/Report.taskprop",
+                    "M/Review.attendee", "M/Review.ics", "M/Sticky.note", "M/Sticky.noteprop" }, Names(box.Destination));
             }
         }
 
