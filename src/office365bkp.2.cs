@@ -129,8 +129,8 @@ namespace office365lib
                                     {
                                         // Meeting classes are checked before the generic fallback.
                                         // Both the success and failure paths continue to the next
-                                        // item, so a meeting whose export throws is skipped
-                                        // without a trace entry here and is never written as .eml.
+                                        // item, so a meeting whose export throws is traced and
+                                        // counted here and is never written as .eml.
                                         if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                         {
                                             try
@@ -141,6 +141,9 @@ namespace office365lib
                                             }
                                             catch (Exception ef)
                                             {
+                                                Write_trace("Error in exporting meeting " + ef.ToString());
+                                                nErrorcount++;
+                                                error = ef.Message;
                                                 continue;
                                             }
                                         }
@@ -198,9 +201,12 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     // Any failure for one item, including an exception from the
-                                    // fallback writes inside the catch above, is only printed to
-                                    // the console, and the loop moves on to the next response.
+                                    // fallback writes inside the catch above, is printed, traced
+                                    // and counted, and the loop moves on to the next response.
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    Write_trace("Error in exporting an item " + ex.ToString());
+                                    nErrorcount++;
+                                    error = ex.Message;
                                 }
                             }
                         }
@@ -359,9 +365,9 @@ namespace office365lib
                                     }
                                     else 
                                     {
-                                        // A meeting item that throws during export is skipped by
-                                        // the continue in the catch, without being written as
-                                        // .eml.
+                                        // A meeting item that throws during export is traced,
+                                        // counted and skipped by the continue in the catch, without
+                                        // being written as .eml.
                                         if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                         {
                                     try
@@ -372,6 +378,9 @@ namespace office365lib
                                     }
                                     catch (Exception ef)
                                     {
+                                        Write_trace("Error in exporting meeting " + ef.ToString());
+                                        nErrorcount++;
+                                        error = ef.Message;
                                         continue;
                                     }
                                     
@@ -420,8 +429,11 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     // Per-item failures, including failed fallback writes, are
-                                    // only printed to the console.
+                                    // printed, traced and counted.
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    Write_trace("Error in exporting an item " + ex.ToString());
+                                    nErrorcount++;
+                                    error = ex.Message;
                                 }
                             }
                         }
@@ -576,7 +588,7 @@ namespace office365lib
                                     else
                                     {
                                         // As in the other exports, a meeting whose export throws
-                                        // is skipped without an .eml copy.
+                                        // is traced and counted, without an .eml copy.
                                         if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                         {
                                             try
@@ -587,6 +599,9 @@ namespace office365lib
                                             }
                                             catch (Exception ef)
                                             {
+                                                Write_trace("Error in exporting meeting " + ef.ToString());
+                                                nErrorcount++;
+                                                error = ef.Message;
                                                 continue;
                                             }
 
@@ -636,6 +651,9 @@ namespace office365lib
                                 catch (Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    Write_trace("Error in exporting an item " + ex.ToString());
+                                    nErrorcount++;
+                                    error = ex.Message;
                                 }
                             }
                         }
@@ -782,8 +800,8 @@ ItemSchema.MimeContent, ItemSchema.ItemClass, ItemSchema.Subject, ItemSchema.Sub
                                 else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                 {
                                     // This call has no try of its own, so an exception goes to the
-                                    // per-item catch and is printed to the console, instead of the
-                                    // item being skipped silently.
+                                    // per-item catch and is printed, traced and counted, instead of
+                                    // the item being skipped silently.
                                     Exportindividualmeeting(ref service, email, ref propertyset, destination, folderid.DisplayName, itemclass, ref error);
                                 }
                                 else
@@ -837,8 +855,11 @@ ItemSchema.MimeContent, ItemSchema.ItemClass, ItemSchema.Subject, ItemSchema.Sub
                             catch (Exception ex)
                             {
                                 // A failure in one contact, including a failed write in the catch
-                                // above, is only printed to the console.
+                                // above, is printed, traced and counted.
                                 Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                Write_trace("Error in exporting an item " + ex.ToString());
+                                nErrorcount++;
+                                error = ex.Message;
                             }
                         }
                     }

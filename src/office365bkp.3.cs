@@ -53,7 +53,7 @@ using Ionic.Zip;
                         try
                         {
                             ytd = detailedcontact.CompleteName.YomiGivenName;
-                            strExtendedBody += ytd + "</yomigivenname>";
+                            strExtendedBody += System.Security.SecurityElement.Escape(ytd) + "</yomigivenname>";
                         }
                         catch (Exception ex)
                         {
@@ -65,7 +65,7 @@ using Ionic.Zip;
                         {
                             strExtendedBody += "<yomisurname>";
                             ysd = detailedcontact.CompleteName.YomiSurname;
-                            strExtendedBody += ysd + "</yomisurname>";
+                            strExtendedBody += System.Security.SecurityElement.Escape(ysd) + "</yomisurname>";
                         }
                         catch (Exception ex)
                         {
@@ -76,7 +76,7 @@ using Ionic.Zip;
                         if (detailedcontact.TryGetProperty(edtPhobby, out objhobby))
                         {
                             hobby = objhobby.ToString();
-                            strExtendedBody += hobby + "</hobby>";
+                            strExtendedBody += System.Security.SecurityElement.Escape(hobby) + "</hobby>";
                         }
                         else
                         {
@@ -87,7 +87,7 @@ using Ionic.Zip;
                         if (detailedcontact.TryGetProperty(edtPschool, out objschool))
                         {
                             school = objschool.ToString();
-                            strExtendedBody += school + "</school>";
+                            strExtendedBody += System.Security.SecurityElement.Escape(school) + "</school>";
                         }
                         else
                         {
@@ -98,7 +98,7 @@ using Ionic.Zip;
                         if (detailedcontact.TryGetProperty(edtPlocation, out objlocation))
                         {
                             location = objlocation.ToString();
-                            strExtendedBody += location + "</location>";
+                            strExtendedBody += System.Security.SecurityElement.Escape(location) + "</location>";
                         }
                         else
                         {
@@ -168,7 +168,7 @@ using Ionic.Zip;
                 }
                 catch (Exception ex)
                 {
-
+                    Write_trace("Error in adding calendar attachment " + ex.ToString());
                 }
                 return false;
             }
@@ -224,7 +224,10 @@ using Ionic.Zip;
                     }
                 }
                 catch (Exception exc)
-                { }
+                {
+                    Write_trace("Error in GetAttachmentsFromEmail " + exc.ToString());
+                    nErrorcount++;
+                }
                 return eaa;
             }
             public  static void Exportindividualappointment(ref ExchangeService service, Microsoft.Exchange.WebServices.Data.Item item, ref PropertySet props, string destination, string displayname, ref string error)
@@ -480,7 +483,9 @@ using Ionic.Zip;
                     catch (Exception ex)
                     {
                         error = ex.Message;
+                        Write_trace("Error Exporting in journal" + ex.ToString());
                         nErrorcount++;
+                        errornumber++;
                         return;
                     }
 
@@ -527,7 +532,7 @@ using Ionic.Zip;
                     object objcolor = null;
                     if (absoluteDetails.TryGetProperty(edtPColor, out objcolor))
                     {
-                        string color = "1";
+                        string color = objcolor.ToString();
                         strExtendedBody = strExtendedBody + color + "</color>";
                     }
                     else
@@ -585,8 +590,8 @@ using Ionic.Zip;
                 }
                 catch (Exception ex)
                 {
-
-
+                    Write_trace("Error in reading note properties " + ex.ToString());
+                    strExtendedBody = "";
                 }
 
 

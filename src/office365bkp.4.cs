@@ -84,12 +84,12 @@ namespace office365lib
                     my_data_xml = my_data_xml + "</duedate>";
                 }
                 string タスク件名 = task.Subject;
-                my_data_xml = my_data_xml + "<subject>" + タスク件名 + "</subject>";
+                my_data_xml = my_data_xml + "<subject>" + System.Security.SecurityElement.Escape(タスク件名) + "</subject>";
                 try
                 {
                     my_data_xml = my_data_xml + "<txtbody>";
                     // The body text passes through Base64Encode before insertion, while the other
-                    // values are appended as plain text.
+                    // text values are appended with XML escaping.
                     string task_body = Base64Encode(task.Body.ToString());
                     my_data_xml = my_data_xml + task_body + "</txtbody>";
                 }
@@ -121,7 +121,7 @@ namespace office365lib
                             tasklist = tasklist + ";" + arrycomp[j];
                         }
                     }
-                    my_data_xml = my_data_xml + tasklist + "</Listcomp>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(tasklist) + "</Listcomp>";
                 }
                 catch (Exception)
                 {
@@ -153,7 +153,7 @@ namespace office365lib
                 {
                     my_data_xml = my_data_xml + "<owner>";
                     string task_owner = task.Owner;
-                    my_data_xml = my_data_xml + task_owner + "</owner>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(task_owner) + "</owner>";
                 }
                 catch (Exception)
                 {
@@ -203,10 +203,11 @@ namespace office365lib
                 {
                     my_data_xml = my_data_xml + "<Mileage>";
                     string task_mileage = task.Mileage;
-                    my_data_xml = my_data_xml + task_mileage + "</Mileage>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(task_mileage) + "</Mileage>";
                 }
                 catch (Exception)
                 {
+                    my_data_xml = my_data_xml + "</Mileage>";
                 }
                 try
                 {
@@ -254,7 +255,7 @@ namespace office365lib
                     my_data_xml = my_data_xml + "<DisplayCc>";
 
                     string task_displaycc = task.DisplayCc;
-                    my_data_xml = my_data_xml + task_displaycc + "</DisplayCc>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(task_displaycc) + "</DisplayCc>";
                 }
                 catch (Exception)
                 {
@@ -265,11 +266,11 @@ namespace office365lib
                 {
                     my_data_xml = my_data_xml + "<DisplayTo>";
                     string task_displayto = task.DisplayTo;
-                    my_data_xml = my_data_xml + task_displayto + "</DisplayTo>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(task_displayto) + "</DisplayTo>";
                 }
                 catch (Exception)
                 {
-                    my_data_xml = my_data_xml + "</DisplayCc>";
+                    my_data_xml = my_data_xml + "</DisplayTo>";
                 }
                 // The recurrence start, end and occurrence count and the sensitivity element are
                 // written only for recurring tasks; a non-recurring task has none of them.
@@ -316,13 +317,14 @@ namespace office365lib
                     }
                     catch (Exception)
                     {
+                        my_data_xml = my_data_xml + "</sensisitivity>";
                     }
                 }
                 try
                 {
                     my_data_xml = my_data_xml + "<LastModifiedtime>";
-                    string task_lastmodifiedname = task.LastModifiedName.ToString();
-                    my_data_xml = my_data_xml + task_lastmodifiedname + "</LastModifiedtime>";
+                    string task_lastmodifiedtime = task.LastModifiedTime.ToString();
+                    my_data_xml = my_data_xml + task_lastmodifiedtime + "</LastModifiedtime>";
                 }
                 catch (Exception)
                 {
@@ -332,7 +334,7 @@ namespace office365lib
                 {
                     my_data_xml = my_data_xml + "<LastModifiedName>";
                     string task_lastmodifiedname = task.LastModifiedName.ToString();
-                    my_data_xml = my_data_xml + task_lastmodifiedname + "</LastModifiedName>";
+                    my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(task_lastmodifiedname) + "</LastModifiedName>";
                 }
                 catch (Exception)
                 {
@@ -472,7 +474,7 @@ namespace office365lib
                             //if item type is contact
                             props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
 
-                            // If this bind throws, the per-item catch below swallows the error.
+                            // If this bind throws, the per-item catch below traces and counts it.
                             // Exportindividualcontact is therefore reached only for contacts that
                             // bind with these properties.
                             Contact contct = Contact.Bind(service, item.Id, props);
@@ -511,13 +513,19 @@ namespace office365lib
                             }
                         }
                     }
-                    catch (System.Exception)
+                    catch (System.Exception ex)
                     {
+                        error = ex.Message;
+                        nErrorcount++;
+                        Write_trace("Error in exportbatchfailure item " + ex.ToString());
                     }
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                error = ex.Message;
+                nErrorcount++;
+                Write_trace("Error in exportbatchfailure " + ex.ToString());
             }
 
         }
@@ -527,7 +535,7 @@ namespace office365lib
         /// wider than in the batch-failure path: sticky notes, appointments, contacts, tasks, mail
         /// through ExportindividualMail, meeting items, task requests, and everything else through
         /// extramail. The nErrorcount limit is checked before each item, and any exception reaching
-        /// the per-item catch is swallowed. Its trace lines use the same text as
+        /// the per-item catch is traced and counted. Its trace lines use the same text as
         /// Exportonbatchfailure, so the log does not tell the two apart.
         /// </summary>
         public static void Exportonsingleitem(ref ExchangeService service, ref Folder folder, int offset, string destination_folder, string folderpath, ref string error)
@@ -607,13 +615,19 @@ namespace office365lib
                             extramail(ref service, item, ref props, destination_folder, folderpath, ref error);
                         }
                     }
-                    catch (System.Exception)
+                    catch (System.Exception ex)
                     {
+                        error = ex.Message;
+                        nErrorcount++;
+                        Write_trace("Error in exportsingleitem item " + ex.ToString());
                     }
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                error = ex.Message;
+                nErrorcount++;
+                Write_trace("Error in exportsingleitem " + ex.ToString());
             }
         }
         public static void enumerate_getresponse(ref ExchangeService service, ServiceResponseCollection<GetItemResponse> response)
@@ -861,6 +875,9 @@ namespace office365lib
                                 catch (System.Exception ex)
                                 {
                                     Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                    Write_trace("Error in exporting an item " + ex.ToString());
+                                    nErrorcount++;
+                                    error = ex.Message;
                                 }
                             }
                         }

@@ -107,6 +107,7 @@ namespace office365lib
                 {
                     // Let's specify what properties to return in each itemchange.
                     PropertySet itemProps = new PropertySet(ItemSchema.Id, ItemSchema.ItemClass, ItemSchema.Subject);
+                    icc = null;
                     try
                     {
                         // The null argument means no item ids are ignored, and the NormalItems
@@ -119,8 +120,7 @@ namespace office365lib
                         try
                         {
                             // When the 100-change request throws, the same request is repeated for
-                            // a single change; if that also throws, icc keeps whatever it held
-                            // before, which is null on the first pass.
+                            // a single change; if that also throws, icc stays null.
                             icc = service.SyncFolderItems(folder.Id, itemProps, null, 1, SyncFolderItemsScope.NormalItems, objstate);
                         }
                         catch (Exception ex2)
@@ -129,8 +129,8 @@ namespace office365lib
                             Write_trace("Error in SyncFolderItems for 1" + ex2.ToString());
                         }
                     }
-                    // Null here means both requests failed on the first pass; the loop ends and
-                    // objstate stays as it was read from the ini.
+                    // Null here means both requests failed; the loop ends and objstate stays
+                    // at the state after the last batch that was exported.
                     if (icc == null)
                     {
                         Write_trace("error in icc == null");
@@ -152,7 +152,7 @@ namespace office365lib
                         {
                             if (ic.ChangeType == ChangeType.ReadFlagChange)
                             {
-                                Write_trace("Read flag changes " + ItemSchema.Subject);
+                                Write_trace("Read flag changes " + (ic.Item == null ? "" : ic.Item.Subject));
                             }
 
                             // A change that carries no item is skipped without export.
@@ -307,8 +307,9 @@ namespace office365lib
                 }
                 // When the loop stopped because a fetch failed, objstate holds the state after the
                 // last batch that was exported, so the next run resumes from there. A folder that
-                // never had or produced a state gets no entry and is read in full on the next run.
-                if (objstate != null)
+                // never had or produced a state gets no entry and is read in full on the next run,
+                // as does one whose destination has no backslash, like the read at the top.
+                if (objstate != null && pos1 > 0)
                 {
                     string pathname = destination_folder.Substring(0, pos1);
                     Write_trace("Sync state update folder " + folder.DisplayName);
@@ -537,8 +538,8 @@ namespace office365lib
                     // Create a collection to hold the retrieved email messages
                     Collection<EmailMessage> emailMessages = new Collection<EmailMessage>();
                     // Warning is accepted along with Success, so a page where only some items
-                    // failed is still exported item by item; a failure on one item is printed to
-                    // the console and the loop continues.
+                    // failed is still exported item by item; a failure on one item is printed,
+                    // traced and counted, and the loop continues.
                     foreach (GetItemResponse getItemResponse in itemResponses)
                     {
                         try
@@ -621,6 +622,9 @@ namespace office365lib
                         {
 
                             Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                            Write_trace("Error in exporting an item " + ex.ToString());
+                            nErrorcount++;
+                            error = ex.Message;
                         }
                     }
                 }
@@ -832,9 +836,9 @@ namespace office365lib
                 FileInfo fileinfo1 = new FileInfo(destination);
 
                 // Once the archive reaches 524,288,000 bytes (500 × 1024 × 1024), the item goes to
-                // an archive named destination plus "_", countzip and ".ofl"; with countzip 3,
-                // "D:\bk\mail.ofl" becomes "D:\bk\mail.ofl_3.ofl" and countzip becomes 4.
-                // destination is a parameter, so the new path applies only to this call.
+                // the archive named from destination without its extension, "_", countzip and
+                // ".ofl"; with countzip 3, "D:\bk\mail.ofl" becomes "D:\bk\mail_3.ofl", and
+                // countzip moves on to 4 only once that archive is full too.
                 if (File.Exists(destination) && (fileinfo1.Length >= 524288000))
                 {
                     int lastindex = 0;
@@ -842,8 +846,12 @@ namespace office365lib
                     if (lastindex > 0)
                     {
                         string startpath = destination.Substring(0, lastindex);
-                        destination = destination + "_" + countzip.ToString() + ".ofl";
-                        countzip++;
+                        destination = startpath + "_" + countzip.ToString() + ".ofl";
+                        if (File.Exists(destination) && new FileInfo(destination).Length >= 524288000)
+                        {
+                            countzip++;
+                            destination = startpath + "_" + countzip.ToString() + ".ofl";
+                        }
                     }
                 }
 
@@ -929,14 +937,13 @@ namespace office365lib
                         try
                         {
                             // The item is retried under a "-Extra Item" name. If that also throws,
-                            // nothing more is traced for this entry, and Save still runs for any
-                            // entry added above.
+                            // the archive is not saved and the outer catch traces the entry.
                             file.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow.ToString() + "-Extra Item" + mailformat, content);
                             Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow.ToString() + "-Extra Item" + mailformat);
                         }
                         catch (Exception)
                         {
-
+                            throw;
                         }
                     }
 
@@ -1180,7 +1187,7 @@ namespace office365lib
                         }
                         catch (Exception)
                         {
-
+                            throw;
                         }
                     }
                     // Totalitems counts only items whose archive was saved, because an exception
@@ -1257,15 +1264,14 @@ namespace office365lib
                         {
                             file.AddEntry(fldpath + "/fldcls.txt", splitfoldercontent);
                         }
-                        // The archive is saved here, and any failure in this method is swallowed
-                        // without a trace line.
+                        // The archive is saved here, and any failure in this method is traced.
                         file.Save();
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Write_trace("Error in writing the split folder " + ex.ToString());
             }
 
         }

@@ -34,8 +34,8 @@ namespace office365lib
             try
             {
                 // Milliseconds since DateTime.MinValue, followed by zipcount, which counts calls
-                // since the last successful save, so two calls in the same millisecond still get
-                // different suffixes.
+                // since the last successful save. Two saved items in the same millisecond share
+                // the suffix, and the second takes the "-Extra Item" name below.
                 strguid = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + zipcount.ToString(); }
             catch (Exception ex) { }
             // Characters that are invalid in Windows file names become spaces, so the subject can
@@ -209,11 +209,12 @@ namespace office365lib
                         try
                         {
                             // On a name clash the content goes in under an "-Extra Item" name, and
-                            // that name is never added to Guid_hash.
+                            // that name is never added to Guid_hash. When that name is taken too,
+                            // the outer catch traces the item and it is not counted as saved.
                             zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + "-Extra Item" + mailformat, content);
                             Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + "-Extra Item" + mailformat);
                         }
-                        catch (Exception ext) { }
+                        catch (Exception ext) { throw; }
                     }
                     // Saving rewrites the archive file; a failure here reaches the outer catch,
                     // and the counters below are then not updated.
@@ -455,6 +456,9 @@ namespace office365lib
                             catch (Exception ex)
                             {
                                 Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                Write_trace("Error in exporting an item " + ex.ToString());
+                                nErrorcount++;
+                                error = ex.Message;
                             }
                         }
                     }
@@ -636,7 +640,7 @@ namespace office365lib
                                                 // lowercased class added to the subject.
                                                 EmailMessage email1 = (EmailMessage)email;
                                                 if (email1.Subject == null)
-                                                    office365bkp.writemailbytearray(email1.MimeContent.Content, "email1.Subject",
+                                                    office365bkp.writemailbytearray(email1.MimeContent.Content, "No Subject",
                                                         ".eml", destination_folder, parentfolderdisplay, "",email.Id.UniqueId);
                                                 else
                                                     office365bkp.writemailbytearray(email1.MimeContent.Content, email1.Subject,
@@ -660,6 +664,9 @@ namespace office365lib
                                     catch (Exception ex)
                                     {
                                         Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                        Write_trace("Error in exporting an item " + ex.ToString());
+                                        nErrorcount++;
+                                        error = ex.Message;
                                     }
                                 }
                             }

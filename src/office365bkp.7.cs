@@ -86,6 +86,7 @@ namespace office365lib
                     // each pass. The notes and contact branches below replace itemproperty, so
                     // later items in the same batch receive whatever set was assigned last.
                     itemproperty = new PropertySet(ItemSchema.Id, ItemSchema.ItemClass, ItemSchema.Subject);
+                    icc = null;
                     try
                     {
                         // If a batch of 100 fails, the same request is retried with a batch size
@@ -330,9 +331,9 @@ namespace office365lib
 
 
                     findResults = Contactfol.FindItems(iv);
-                    // A folder reporting 100 items or fewer leaves the loop before any bind, so
-                    // only its subfolders below are walked.
-                    if (findResults.TotalCount <= 100)
+                    // An empty folder leaves the loop before any bind, so only its subfolders
+                    // below are walked.
+                    if (findResults.TotalCount <= 0)
                     {
                         break;
                     }
@@ -360,7 +361,7 @@ namespace office365lib
                     else
                     {
                       // Success or Warning processes each response in turn; a failure on one item
-                      // is only printed to the console.
+                      // is printed, traced and counted.
                       if(responses.OverallResult == ServiceResult.Success || responses.OverallResult == ServiceResult.Warning)
                      {                    
                         var mailItems = new System.Collections.ObjectModel.Collection<EmailMessage>();
@@ -456,6 +457,9 @@ namespace office365lib
                             catch (Exception ex)
                             {
                                 Console.WriteLine("Exception while getting a message: {0}", ex.Message);
+                                Write_trace("Error in exporting an item " + ex.ToString());
+                                nErrorcount++;
+                                error = ex.Message;
                             }
                         }
 
@@ -798,15 +802,16 @@ namespace office365lib
                         }
                         try
                         {
-                            // A failed Save is only logged.
+                            // A failed Save is logged, and the files stay on disk.
                             zipfile_inc.Save();
                         }
                         catch (System.Exception ex)
                         {
                             Write_trace("error in linc zip " + ex.ToString());
+                            filelist.Clear();
                         }
-                        // The archive and metadata file are removed from disk once they have been
-                        // handed to the .linc zip. The metadata file is on the list only when
+                        // The archive and metadata file are removed from disk once the .linc zip
+                        // holding them is saved. The metadata file is on the list only when
                         // AddItem succeeded for it.
                         Delete_file(filelist);
                         try

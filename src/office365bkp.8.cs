@@ -50,7 +50,9 @@ namespace office365lib
 				folderdisplayname=folderdisplayname.Replace("//","\\");
 				checkforfolderid(folderdisplayname,folderclass,ref obj_service,ref folder);
 				
-			  }catch(Exception excp){}
+			  }catch(Exception excp){
+			     Write_trace("Error in Getfolderid "+excp.ToString());
+			  }
 		} 
 		
 		public static void Getfolderid_tem(string folderdisplayname,ref ExchangeService obj_service,ref Folder folder){
@@ -481,7 +483,7 @@ namespace office365lib
 		       
 		       }
 		      }catch(Exception ex_task){
-		      
+		         Write_trace("Error in creating task "+ex_task.ToString());
 		      }
 		 
 		}
@@ -568,7 +570,7 @@ namespace office365lib
                         sw.Close();
 
                     }
-                    ((Item)task).Attachments.AddFileAttachment(attachmentfile);
+                    ((Item)task).Attachments.AddFileAttachment(Path.GetFileName(attachment.Name), arr);
                 }
                 catch (Exception atte)
                 {
@@ -716,7 +718,7 @@ namespace office365lib
 			       try{
 				    
 				    string c=cn.FirstChild.Value.ToString();
-				    if(c.Length>1){
+				    if(c.Length>0){
 				      color=c;
 				    
 				    
@@ -732,7 +734,7 @@ namespace office365lib
 			       try{
 				    
 				    string c=cn.FirstChild.Value.ToString();
-				    if(c.Length>1){
+				    if(c.Length>0){
 				      
 				      height=c;
 				    
@@ -748,7 +750,7 @@ namespace office365lib
 			       try{
 				    
 				    string c=cn.FirstChild.Value.ToString();
-				    if(c.Length>1){
+				    if(c.Length>0){
 				      width=c;
 				    
 				    }
@@ -762,7 +764,7 @@ namespace office365lib
 			       try{
 				    
 				    string c=cn.FirstChild.Value.ToString();
-				    if(c.Length>1){
+				    if(c.Length>0){
 				      top=c;
 				    
 				    }
@@ -777,7 +779,7 @@ namespace office365lib
 			       try{
 				    
 				    string c=cn.FirstChild.Value.ToString();
-				    if(c.Length>1){
+				    if(c.Length>0){
 				      left=c;
 				    
 				    }
@@ -792,23 +794,23 @@ namespace office365lib
                        Guid PS_InternetHeaders = new Guid("0006200E-0000-0000-C000-000000000046");
 
                  
-                if (color.Length > 1)
+                if (color.Length > 0)
                 {
                     email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35584, MapiPropertyType.Integer), Convert.ToInt32(color)); 
                 }
              
-               if(width.Length>1){
+               if(width.Length>0){
 		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35586, MapiPropertyType.Integer), Convert.ToInt32(width));
 		 }
 		      
-               if (height.Length > 1){
+               if (height.Length > 0){
 		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35587, MapiPropertyType.Integer), Convert.ToInt32(height));
 		     
 		}     
-               if (left.Length > 1){
+               if (left.Length > 0){
 		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35588, MapiPropertyType.Integer), Convert.ToInt32(left));
 		}   
-               if (top.Length > 1){
+               if (top.Length > 0){
 		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35589, MapiPropertyType.Integer), Convert.ToInt32(top));
 		}
 		    
@@ -906,6 +908,7 @@ namespace office365lib
                     }
                     catch (Exception ex)
                     {
+                        Write_trace("Error in uploaditemnote " + ex.ToString());
                     }
 
                 }
@@ -1057,7 +1060,9 @@ namespace office365lib
 		   }
 		   emailMessage=null;
 		   
-		  }catch(Exception ex){}
+		  }catch(Exception ex){
+		     Write_trace("Error in uploaditemtaskrequest "+ex.ToString());
+		  }
 		 
 		}
 

@@ -114,6 +114,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploaditemjournal " + ex.ToString());
             }
         }
         private static void uploaditemextramail(ref ExchangeService service, ref FolderId folder, string path, string zipfilename = "")
@@ -194,7 +195,7 @@ namespace office365lib
                 }
 
                 // the property is not set for the drafts folder
-                if (folder.FolderName.ToString() != "Drafts")
+                if (Folder.Bind(service, folder).DisplayName != "Drafts")
                 {
                     ExtendedPropertyDefinition propDefn = new ExtendedPropertyDefinition(0xE07, MapiPropertyType.Integer);
                     // set this to 1
@@ -222,6 +223,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploaditemextramail " + ex.ToString());
             }
         }
 
@@ -328,6 +330,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploaditemmail " + ex.ToString());
             }
         }
 
@@ -410,11 +413,12 @@ namespace office365lib
                                 {
                                     key = line.Substring(0, pos);
                                     value = line.Substring(pos + 1);
-                                    // the address goes on in the next line
+                                    // the address goes on in the next line when that line is folded
                                     if (key.StartsWith("ADR;"))
                                     {
                                         string nextline = "";
-                                        nextline = reader.ReadLine();
+                                        if (reader.Peek() == ' ')
+                                            nextline = reader.ReadLine().Substring(1);
                                         if (!nextline.StartsWith("LABEL;"))
                                         {
                                             value += nextline;
@@ -671,7 +675,7 @@ namespace office365lib
                                                 obj_contact.ImAddresses[ImAddressKey.ImAddress1] = imlist[0];
                                                 obj_contact.ImAddresses[ImAddressKey.ImAddress2] = imlist[1];
                                             }
-                                            if (imlist.Length == 3)
+                                            if (imlist.Length >= 3)
                                             {
                                                 obj_contact.ImAddresses[ImAddressKey.ImAddress1] = imlist[0];
                                                 obj_contact.ImAddresses[ImAddressKey.ImAddress2] = imlist[1];
@@ -712,6 +716,7 @@ namespace office365lib
             }
             catch(Exception e)
             {
+                Write_trace("Error in uploaditemcontact " + e.ToString());
             }
         }
 
@@ -949,13 +954,14 @@ namespace office365lib
                 // if item not exist
                 if (!guidIdexist)
                 {
-                    // deleted items are saved to the calendar and moved to deleted items
+                    // deleted items are saved to the calendar and moved to deleted items; no
+                    // invitation or cancellation goes to the attendees of a restored item
                     if (deleteditems)
                     {
                         try
                         {
-                            obj_calendar.Save(WellKnownFolderName.Calendar);
-                            obj_calendar.Delete(DeleteMode.MoveToDeletedItems);
+                            obj_calendar.Save(WellKnownFolderName.Calendar, SendInvitationsMode.SendToNone);
+                            obj_calendar.Delete(DeleteMode.MoveToDeletedItems, SendCancellationsMode.SendToNone);
                         }
                         catch (Exception e_dm)
                         {
@@ -967,14 +973,14 @@ namespace office365lib
                 try
                 {
                     // Save the Item 
-                    obj_calendar.Save(folder);
+                    obj_calendar.Save(folder, SendInvitationsMode.SendToNone);
                 }
                 catch (Exception e_nc)
                 {
                     // if cant save we update it
                     try
                     {
-                        obj_calendar.Update(ConflictResolutionMode.AutoResolve);
+                        obj_calendar.Update(ConflictResolutionMode.AutoResolve, SendInvitationsOrCancellationsMode.SendToNone);
                     }
                     catch (Exception eu)
                     {
@@ -984,6 +990,7 @@ namespace office365lib
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploaditemappointment " + ex.ToString());
             }
         }
 
@@ -1034,11 +1041,12 @@ namespace office365lib
 
                 else
                 {
-                    uploaditemextramail(ref obj_service, ref parentfolder_id, destinationfile, "");
+                    uploaditemextramail(ref obj_service, ref parentfolder_id, destinationfile, zipfile);
                 }
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploadmailitems_bac " + ex.ToString());
             }
         }
 
@@ -1100,12 +1108,13 @@ namespace office365lib
                     // calendar attachment files are skipped
                     if (!storeattachmentname.Contains("Cal-"))
                     {
-                        uploaditemextramail(ref obj_service, ref parentfolder_id, destinationfile, "");
+                        uploaditemextramail(ref obj_service, ref parentfolder_id, destinationfile, zipfile);
                     }
                 }
             }
             catch (Exception ex)
             {
+                Write_trace("Error in uploadmailitems " + ex.ToString());
             }
 
         }

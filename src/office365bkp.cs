@@ -290,8 +290,8 @@ namespace office365lib
                                         Collection<EmailMessage> coll = new Collection<EmailMessage>();
                                         // Runs only when the batch result is Success or Warning,
                                         // and each response carries one bound item. If a response
-                                        // has no item, the item throws inside the try and is only
-                                        // printed to the console.
+                                        // has no item, the item throws inside the try and is
+                                        // printed, traced and counted.
                                         foreach (GetItemResponse iRes in itemResponses)
                                         {
                                             try
@@ -382,10 +382,13 @@ namespace office365lib
                                             }
                                             catch (System.Exception e)
                                             {
-                                                // Per-item failures caught here are printed only.
-                                                // They do not count toward nErrorcount, and the loop
-                                                // moves on to the next item.
+                                                // Per-item failures caught here are printed, traced
+                                                // and counted toward nErrorcount, and the loop moves
+                                                // on to the next item.
                                                 Console.WriteLine("Exception while getting a message: {0}", e.Message);
+                                                Write_trace("Error in recursiveExporttaskITEM " + e.ToString());
+                                                nErrorcount++;
+                                                error = e.Message;
                                             }
                                         }
                                     }
@@ -586,8 +589,11 @@ namespace office365lib
                                 }
                                 catch (System.Exception e)
                                 {
-                                    // Printed only, not counted toward nErrorcount.
+                                    // Printed, traced and counted toward nErrorcount.
                                     Console.WriteLine("Exception while getting a message: {0}", e.Message);
+                                    Write_trace("Error in exporting an item " + e.ToString());
+                                    nErrorcount++;
+                                    error = e.Message;
                                 }
                             }
                         }
@@ -645,9 +651,8 @@ namespace office365lib
         }
         /// <summary>
         /// Like recursiveExporttaskITEM, but adds an ipm.activity branch that sends journal entries
-        /// to Exportindividualjournal. As in recursiveExportNoteITEM, subfolders are walked by
-        /// recursiveExporttaskITEM, which has no such branch. Journal items in subfolders therefore
-        /// reach the .eml export.
+        /// to Exportindividualjournal. Unlike recursiveExportNoteITEM, it walks its subfolders
+        /// itself, so journal items in subfolders reach the same branch.
         /// </summary>
         private static void recursiveExportJournalITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
         {
@@ -778,8 +783,11 @@ namespace office365lib
                                 }
                                 catch (System.Exception e)
                                 {
-                                    // Printed only, not counted.
+                                    // Printed, traced and counted.
                                     Console.WriteLine("Exception while getting a message: {0}", e.Message);
+                                    Write_trace("Error in recursiveExportJournalITEM " + e.ToString());
+                                    nErrorcount++;
+                                    error = e.Message;
                                 }
                             }
                         }
@@ -819,10 +827,9 @@ namespace office365lib
                             subfolderpath,
                             Folderclass);
                         Write_trace("Entered backup mails for folder" + subfolderpath);
-                        // Recurses through recursiveExporttaskITEM, not this method, so
-                        // ipm.activity items in subfolders are not routed to
-                        // Exportindividualjournal.
-                        recursiveExporttaskITEM(ref service, fol, destination, subfolderpath, ref error);
+                        // Recurses through this method, so ipm.activity items in subfolders
+                        // are routed to Exportindividualjournal too.
+                        recursiveExportJournalITEM(ref service, fol, destination, subfolderpath, ref error);
                     }
                     catch (Exception e)
                     { Write_trace("Error in recursive subfolder task ::" + e.ToString()); }

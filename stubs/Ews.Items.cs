@@ -24,6 +24,9 @@ namespace Microsoft.Exchange.WebServices.Data
     public enum ImAddressKey { ImAddress1, ImAddress2, ImAddress3 }
     public enum EmailAddressKey { EmailAddress1, EmailAddress2, EmailAddress3 }
     public enum PhysicalAddressKey { Business, Home }
+    public enum SendInvitationsMode { SendToNone, SendToAllAndSaveCopy }
+    public enum SendInvitationsOrCancellationsMode { SendToNone, SendToAllAndSaveCopy }
+    public enum SendCancellationsMode { SendToNone, SendToAllAndSaveCopy }
 
     public abstract class PropertyDefinitionBase
     {
@@ -146,6 +149,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class FileAttachment : Attachment
     {
+        internal string FileName;
         public byte[] Content { get; internal set; }
         public void Load() { }
     }
@@ -153,7 +157,21 @@ namespace Microsoft.Exchange.WebServices.Data
     public class AttachmentCollection : IEnumerable<Attachment>
     {
         internal List<Attachment> List = new List<Attachment>();
-        public FileAttachment AddFileAttachment(string fileName) { return AddFileAttachment(Path.GetFileName(fileName), File.ReadAllBytes(fileName)); }
+        public FileAttachment AddFileAttachment(string fileName)
+        {
+            FileAttachment attachment = AddFileAttachment(Path.GetFileName(fileName), null);
+            attachment.FileName = fileName;
+            return attachment;
+        }
+        // A file added by its path is read when the item is saved, as the server takes it then.
+        internal void ReadFiles()
+        {
+            foreach (FileAttachment attachment in List.OfType<FileAttachment>().Where(a => a.FileName != null))
+            {
+                attachment.Content = File.ReadAllBytes(attachment.FileName);
+                attachment.FileName = null;
+            }
+        }
         public FileAttachment AddFileAttachment(string name, byte[] content)
         {
             FileAttachment attachment = new FileAttachment { Name = name, Content = content };
@@ -233,6 +251,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public int ReminderMinutesBeforeStart { get; set; }
         public Sensitivity Sensitivity { get; set; }
         public string LastModifiedName { get; internal set; }
+        public DateTime LastModifiedTime { get; internal set; }
         public string DisplayCc { get; internal set; }
         public string DisplayTo { get; internal set; }
 
@@ -266,6 +285,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             if (Id != null)
                 throw new InvalidOperationException("This operation can't be performed because this service object already has an ID. To update this service object, use the Update() method instead.");
+            Attachments.ReadFiles();
             Service.Store(this, parentFolderId);
         }
 
@@ -273,6 +293,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             if (Id == null)
                 throw new InvalidOperationException("This operation can't be performed because this service object doesn't have an Id.");
+            Attachments.ReadFiles();
             Service.Replace(this);
         }
 
@@ -426,6 +447,23 @@ namespace Microsoft.Exchange.WebServices.Data
         public OccurrenceInfo LastOccurrence { get { return Occurrence(OccurrenceCount()); } }
 
         public static Appointment Bind(ExchangeService service, ItemId id) { return Bind(service, id, null); }
+
+        // Saving a meeting tells its attendees unless told not to, as do updating and deleting it
+        // with a mode that sends; the message sent is kept in Sent Items.
+        public new void Save(FolderId parentFolderId) { Save(parentFolderId, SendInvitationsMode.SendToAllAndSaveCopy); }
+        public void Save(FolderId parentFolderId, SendInvitationsMode mode) { base.Save(parentFolderId); Send(mode != SendInvitationsMode.SendToNone, "IPM.Schedule.Meeting.Request"); }
+        public void Update(ConflictResolutionMode conflictResolutionMode, SendInvitationsOrCancellationsMode mode)
+        {
+            base.Update(conflictResolutionMode);
+            Send(mode != SendInvitationsOrCancellationsMode.SendToNone, "IPM.Schedule.Meeting.Request");
+        }
+        public void Delete(DeleteMode deleteMode, SendCancellationsMode mode) { base.Delete(deleteMode); Send(mode != SendCancellationsMode.SendToNone, "IPM.Schedule.Meeting.Canceled"); }
+
+        private void Send(bool send, string itemClass)
+        {
+            if (send && RequiredAttendees.Count + OptionalAttendees.Count > 0)
+                new EmailMessage(Service) { Subject = Subject, ItemClass = itemClass }.Save(WellKnownFolderName.SentItems);
+        }
 
         public static Appointment Bind(ExchangeService service, ItemId id, PropertySet propertySet)
         {

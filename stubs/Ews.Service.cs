@@ -276,6 +276,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             Folder folder = Folder.Bind(this, folderId);
             item.Id = new ItemId(NewId());
+            item.LastModifiedTime = DateTime.Now;
             folder.Items.Add(Item.AsKind(item));
             itemFolder[item.Id.UniqueId] = folder;
             Log(folder, item.Id.UniqueId, true, false);
@@ -287,6 +288,7 @@ namespace Microsoft.Exchange.WebServices.Data
             if (stored == null)
                 throw new ServiceResponseException("The specified object was not found in the store.");
             Folder folder = itemFolder[item.Id.UniqueId];
+            item.LastModifiedTime = DateTime.Now;
             folder.Items[folder.Items.IndexOf(stored)] = Item.AsKind(item);
             Log(folder, item.Id.UniqueId, false, false);
         }

@@ -38,7 +38,9 @@ namespace tests
                 string review = entries.Keys.Single(k => k.StartsWith("Calendar/Review-") && k.EndsWith(".ics"));
                 Assert.Contains("Required =;ann@example.com", entries[review.Replace(".ics", ".attendee")]);
                 Assert.Contains(entries.Keys, k => k.StartsWith("Contacts/Ann Lee-") && k.EndsWith(".vcf"));
-                Assert.Contains(entries.Keys, k => k.StartsWith("Tasks/Report-") && k.EndsWith(".taskprop"));
+                string report = entries.Keys.Single(k => k.StartsWith("Tasks/Report-") && k.EndsWith(".taskprop"));
+                DateTime modified;
+                Assert.True(DateTime.TryParse(System.Xml.Linq.XElement.Parse(entries[report]).Element("LastModifiedtime").Value, out modified));
 
                 Assert.Equal("1", box.Ini("Backup", "Count"));
                 Assert.Equal(TimeZoneInfo.Local.Id, box.Ini("Backup", "TimeZone"));

@@ -163,12 +163,18 @@ namespace tests
                 office365bkp.writemailbytearray_original(content, "Report", ".task", own, "Tasks", "<root/>", "id-0123456789");
                 office365bkp.writemailbytearray_original(content, "Review", ".ics", own, "Calendar", "Required =;ann@example.com");
                 office365bkp.writemailbytearray_calendar(content, "Ann", ".vcf", own, "Contacts", "<root/>");
+                string full = box.Root + "/set\\full.ofl";
+                using (FileStream stream = File.Create(full))
+                    stream.SetLength(524288000);
+                office365bkp.writemailbytearray_original(content, "First", ".eml", full, "Inbox");
+                office365bkp.writemailbytearray_original(content, "Second", ".eml", full, "Inbox");
                 office365bkp.Guid_hash["Inbox/Projects"] = "IPF.Task";
                 office365bkp.splitfoldercontent = "IPF.Contact";
                 office365bkp.Write_splitfld(box.Destination, "Inbox/Projects");
                 office365bkp.Write_splitfld(box.Destination, "Inbox/Other");
 
                 Assert.Equal(new[] { "Calendar/Review.attendee", "Calendar/Review.ics", "Tasks/Report.task", "Tasks/Report.taskprop" }, Names(own));
+                Assert.Equal(new[] { "Inbox/First.eml", "Inbox/Second.eml" }, Names(box.Root + "/set\\full_1.ofl"));
                 Assert.Equal(new[] { "Contacts/Ann.vcf", "Contacts/Ann.vcfprop", "Inbox/Other/fldcls.txt", "Inbox/Projects/fldcls.txt" }, Names(box.Destination));
                 Dictionary<string, string> entries = Mailbox.Entries(box.Destination);
                 Assert.Equal("IPF.Task", entries["Inbox/Projects/fldcls.txt"]);

@@ -15,6 +15,7 @@ namespace tests
     {
         private static readonly string[] Sidecars = { ".attendee", ".taskprop", ".vcfprop", ".noteprop" };
         private static readonly ExtendedPropertyDefinition NoteWidth = new ExtendedPropertyDefinition(new Guid("0006200E-0000-0000-C000-000000000046"), 0x8B02, MapiPropertyType.Integer);
+        private static readonly ExtendedPropertyDefinition NoteColor = new ExtendedPropertyDefinition(new Guid("0006200E-0000-0000-C000-000000000046"), 0x8B00, MapiPropertyType.Integer);
 
         // Restores the archive of box into target as example/Program.cs does.
         private static void Restore(Mailbox box, ExchangeService target, bool deleteditems)
@@ -53,18 +54,20 @@ namespace tests
                 box.AddMessage(box.AddFolder(inbox, "Board").Id, "Notice", "IPM.Post");
                 EmailMessage note = new EmailMessage(box.Service) { Subject = "Sticky", ItemClass = "IPM.StickyNote" };
                 note.SetExtendedProperty(NoteWidth, 200);
+                note.SetExtendedProperty(NoteColor, 3);
                 note.Save(WellKnownFolderName.Notes);
                 Appointment meeting = new Appointment(box.Service) { Subject = "Review" };
                 meeting.RequiredAttendees.Add("ann@example.com");
                 meeting.OptionalAttendees.Add("bob@example.com");
                 meeting.Attachments.AddFileAttachment("agenda.txt", Encoding.ASCII.GetBytes("AB"));
-                meeting.Save(WellKnownFolderName.Calendar);
+                meeting.Save(WellKnownFolderName.Calendar, SendInvitationsMode.SendToNone);
                 Contact contact = new Contact(box.Service) { GivenName = "Ann", Surname = "Lee", CompanyName = "Acme", JobTitle = "Boss" };
                 contact.EmailAddresses[EmailAddressKey.EmailAddress1] = "ann@example.com";
                 contact.SetExtendedProperty(new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x802C, MapiPropertyType.String), "Anne");
                 contact.Save(WellKnownFolderName.Contacts);
-                Task task = new Task(box.Service) { Subject = "Report", Body = "Write it", PercentComplete = 50, Status = TaskStatus.InProgress };
+                Task task = new Task(box.Service) { Subject = "Report & plan", Body = "Write it", PercentComplete = 50, Status = TaskStatus.InProgress };
                 task.Attachments.AddFileAttachment("data.csv", Encoding.ASCII.GetBytes("12"));
+                task.Attachments.AddFileAttachment("data.csv", Encoding.ASCII.GetBytes("34"));
                 task.Save(WellKnownFolderName.Tasks);
                 box.Backup();
 
@@ -77,21 +80,22 @@ namespace tests
                 Folder board = Folder.Bind(target, WellKnownFolderName.Inbox).FindFolders(new FolderView(10)).Single();
                 Assert.Equal("Board:Notice", board.DisplayName + ":" + Items(target, board.Id).Single().Subject);
                 Item sticky = Items(target, WellKnownFolderName.Notes).Single();
-                object width;
+                object width, color;
                 sticky.TryGetProperty(NoteWidth, out width);
-                Assert.Equal("IPM.StickyNote:Sticky:200", sticky.ItemClass + ":" + sticky.Subject + ":" + width);
+                sticky.TryGetProperty(NoteColor, out color);
+                Assert.Equal("IPM.StickyNote:Sticky:200:3", sticky.ItemClass + ":" + sticky.Subject + ":" + width + ":" + color);
                 Appointment review = (Appointment)Items(target, WellKnownFolderName.Calendar).Single();
                 Assert.Equal("IPM.Appointment:Review:1:ann@example.com:1:bob@example.com", string.Join(":", review.ItemClass, review.Subject,
                     review.RequiredAttendees.Count, review.RequiredAttendees[0].Address, review.OptionalAttendees.Count, review.OptionalAttendees[0].Address));
                 FileAttachment agenda = (FileAttachment)review.Attachments.Single();
                 Assert.EndsWith("agenda.txt:AB", agenda.Name + ":" + Encoding.ASCII.GetString(agenda.Content));
+                Assert.Empty(Items(target, WellKnownFolderName.SentItems));
                 Contact ann = (Contact)Items(target, WellKnownFolderName.Contacts).Single();
                 Assert.Equal("IPM.Contact:Ann Lee:Ann:Lee:Acme:Boss:ann@example.com:Anne", string.Join(":", ann.ItemClass, ann.DisplayName, ann.GivenName,
                     ann.Surname, ann.CompanyName, ann.JobTitle, ann.EmailAddresses[EmailAddressKey.EmailAddress1], ann.CompleteName.YomiGivenName));
                 Task report = (Task)Items(target, WellKnownFolderName.Tasks).Single();
-                FileAttachment data = (FileAttachment)report.Attachments.Single();
-                Assert.Equal("IPM.Task:Report:Write it:50:InProgress:data.csv:12", string.Join(":", report.ItemClass, report.Subject, report.Body,
-                    report.PercentComplete, report.Status, data.Name, Encoding.ASCII.GetString(data.Content)));
+                Assert.Equal("IPM.Task:Report & plan:Write it:50:InProgress:data.csv:12:data.csv:34", string.Join(":", report.ItemClass, report.Subject, report.Body,
+                    report.PercentComplete, report.Status, string.Join(":", report.Attachments.Cast<FileAttachment>().Select(a => a.Name + ":" + Encoding.ASCII.GetString(a.Content)))));
             }
         }
 
@@ -105,7 +109,9 @@ namespace tests
                 Contact contact = new Contact(box.Service) { GivenName = "Ann", Surname = "Lee", JobTitle = "Boss" };
                 contact.Save(WellKnownFolderName.Contacts);
                 Appointment meeting = new Appointment(box.Service) { Subject = "Review" };
-                meeting.Save(WellKnownFolderName.Calendar);
+                meeting.RequiredAttendees.Add("ann@example.com");
+                meeting.Save(WellKnownFolderName.Calendar, SendInvitationsMode.SendToNone);
+                EmailMessage notice = box.AddMessage(box.Folder(WellKnownFolderName.Inbox).Id, "Notice", "IPM.Post");
                 box.Backup();
                 task.PercentComplete = 90;
                 task.Update(ConflictResolutionMode.AutoResolve);
@@ -119,13 +125,16 @@ namespace tests
                 Task report = (Task)Items(box.Service, WellKnownFolderName.Tasks).Single();
                 Contact ann = (Contact)Items(box.Service, WellKnownFolderName.Contacts).Single();
                 Item review = Items(box.Service, WellKnownFolderName.Calendar).Single();
-                Assert.Equal(new[] { task.Id.UniqueId + ":50", contact.Id.UniqueId + ":Boss", meeting.Id.UniqueId + ":True" }, new[] { report.Id.UniqueId + ":" + report.PercentComplete,
-                    ann.Id.UniqueId + ":" + ann.JobTitle, review.Id.UniqueId + ":" + Encoding.UTF8.GetString(review.MimeContent.Content).Contains("Subject: Review") });
+                Item post = Items(box.Service, WellKnownFolderName.Inbox).Single();
+                Assert.Equal(new[] { task.Id.UniqueId + ":50", contact.Id.UniqueId + ":Boss", meeting.Id.UniqueId + ":True", notice.Id.UniqueId }, new[] { report.Id.UniqueId + ":" + report.PercentComplete,
+                    ann.Id.UniqueId + ":" + ann.JobTitle, review.Id.UniqueId + ":" + Encoding.UTF8.GetString(review.MimeContent.Content).Contains("Subject: Review"), post.Id.UniqueId });
+                Assert.Empty(Items(box.Service, WellKnownFolderName.SentItems));
 
                 ExchangeService fresh = new ExchangeService();
                 Restore(box, fresh, true);
 
                 Assert.Equal(new[] { "IPM.Appointment", "IPM.Contact", "IPM.Task" }, Items(fresh, WellKnownFolderName.DeletedItems).Select(i => i.ItemClass).OrderBy(c => c));
+                Assert.Empty(Items(fresh, WellKnownFolderName.SentItems));
             }
         }
 
