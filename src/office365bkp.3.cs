@@ -190,6 +190,9 @@ using Ionic.Zip;
                 {
                     PropertySet properties = new PropertySet(ItemSchema.Attachments);
                     var item = Appointment.Bind(service, itemId, properties);
+                    // Counts the attachments so that two of one name read in the same millisecond
+                    // get different entry names.
+                    int attachmentnumber = 0;
                     foreach (Attachment attachment in item.Attachments)
                     {
                         if (attachment is FileAttachment)
@@ -201,7 +204,7 @@ using Ionic.Zip;
                             string datetempo = "";
                             try
                             {
-                                datetempo = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString();
+                                datetempo = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + attachmentnumber++.ToString();
                             }
                             catch (Exception exc)
                             { }
