@@ -563,14 +563,15 @@ namespace office365lib
                 {
 
                     byte[] arr = ReadFully(msg.Attachments[cnt].ContentStream);
-                    string attachmentfile = oup_path_name + "\\" + Path.GetFileName(attachment.Name);
+                    // each attachment gets a file of its own, read when the task is saved
+                    string attachmentfile = oup_path_name + "\\" + cnt + "-" + Path.GetFileName(attachment.Name);
                     using (BinaryWriter sw = new BinaryWriter(System.IO.File.Open(attachmentfile, FileMode.Create)))
                     {
                         sw.Write(arr);
                         sw.Close();
 
                     }
-                    ((Item)task).Attachments.AddFileAttachment(Path.GetFileName(attachment.Name), arr);
+                    ((Item)task).Attachments.AddFileAttachment(Path.GetFileName(attachment.Name), attachmentfile);
                 }
                 catch (Exception atte)
                 {

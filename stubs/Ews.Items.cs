@@ -157,9 +157,9 @@ namespace Microsoft.Exchange.WebServices.Data
     public class AttachmentCollection : IEnumerable<Attachment>
     {
         internal List<Attachment> List = new List<Attachment>();
-        public FileAttachment AddFileAttachment(string fileName)
+        public FileAttachment AddFileAttachment(string name, string fileName)
         {
-            FileAttachment attachment = AddFileAttachment(Path.GetFileName(fileName), null);
+            FileAttachment attachment = AddFileAttachment(name, (byte[])null);
             attachment.FileName = fileName;
             return attachment;
         }
