@@ -374,7 +374,7 @@ namespace office365lib
                                                                 writemailbytearray(item.MimeContent.Content, item.Subject+itemclass.ToLower(), ".eml", destination, parentfoler, "", (
                                                             (ServiceId)item.Id).UniqueId);
                                                         }
-                                                        catch (Exception e) { nErrorcount++; }
+                                                        catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                                         error = ex.Message;
                                                     }
                                                 }
@@ -581,7 +581,7 @@ namespace office365lib
                                                     writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
                                                 (ServiceId)item.Id).UniqueId);
                                             }
-                                            catch (Exception e) { nErrorcount++; }
+                                            catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                             error = ex.Message;
                                         }
                                     }
@@ -775,7 +775,7 @@ namespace office365lib
                                                     writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
                                                 (ServiceId)item.Id).UniqueId);
                                             }
-                                            catch (Exception e) { nErrorcount++; }
+                                            catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                             error = ex.Message;
                                         }
                                     }
