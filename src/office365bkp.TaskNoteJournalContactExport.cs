@@ -36,7 +36,7 @@ namespace office365lib
                 // Binding by id gives the folder object whose DisplayName starts the subfolder
                 // paths and whose FindFolders lists the children; the item search below still goes
                 // through folderid itself.
-                Folder inbox = Folder.Bind(service, folderid.Id);
+                Folder boundfolder = Folder.Bind(service, folderid.Id);
                 // The page size is 100, and view.Offset advances by the number of items actually
                 // returned, so a folder of 250 items is read as pages starting at 0, 100 and 200.
                 ItemView view = new ItemView(100);
@@ -181,14 +181,14 @@ namespace office365lib
                                             // with subject "Report" becomes "Report ipm.custom".
                                             if (email.Subject == null)
                                             {
-                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
@@ -228,14 +228,13 @@ namespace office365lib
                 // With Int32.MaxValue as the page size, all children come back in one call. The
                 // default shallow traversal returns only direct subfolders, and the recursive call
                 // reaches deeper levels.
-                FolderView s = new FolderView(Int32.MaxValue);
-                foreach (Folder fi in inbox.FindFolders(s).Folders)
+                foreach (Folder fi in boundfolder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                 {
                     try
                     {
                         // Paths join display names with "/"; a parent named Tasks with a child
                         // named Home gives "Tasks/Home".
-                        String foldern = inbox.DisplayName + "/" + fi.DisplayName;
+                        String foldern = boundfolder.DisplayName + "/" + fi.DisplayName;
                         String foldtyp = "";
                         try
                         {
@@ -291,7 +290,7 @@ namespace office365lib
 
             try
             {
-                Folder inbox = Folder.Bind(service, folderid.Id);
+                Folder boundfolder = Folder.Bind(service, folderid.Id);
                 ItemView view = new ItemView(100);
                 FindItemsResults<Item> findResults = null;
                 int oldOffset=0;
@@ -411,14 +410,14 @@ namespace office365lib
                                         {
                                             if (email.Subject == null)
                                             {
-                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
                                             }
                                             Write_trace("unknown item in exportTaskitem" + ex.ToString());
@@ -453,12 +452,11 @@ namespace office365lib
                 } while (findResults.MoreAvailable);
                 // All direct subfolders are listed in one call; deeper levels are handled by the
                 // recursion.
-                FolderView s = new FolderView(Int32.MaxValue);
-                foreach (Folder fi in inbox.FindFolders(s).Folders)
+                foreach (Folder fi in boundfolder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                 {
                     try
                     {
-                        String foldern = inbox.DisplayName + "/" + fi.DisplayName;
+                        String foldern = boundfolder.DisplayName + "/" + fi.DisplayName;
                         String foldtyp = "";
                         try
                         {
@@ -509,7 +507,7 @@ namespace office365lib
 
             try
             {
-                Folder inbox = Folder.Bind(service, folderid.Id);
+                Folder boundfolder = Folder.Bind(service, folderid.Id);
                 ItemView view = new ItemView(100);
                 FindItemsResults<Item> findResults = null;
                 int oldOffset=0;
@@ -629,14 +627,14 @@ namespace office365lib
                                         {
                                             if (email.Subject == null)
                                             {
-                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, "No Subject" + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
 
 
                                             }
                                             else
                                             {
-                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower().ToString(),
+                                                writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemclass.ToLower(),
                                                     ".eml", destination, folderid.DisplayName, "", email.Id.UniqueId);
                                             }
                                             // The trace entry is written after the item has been
@@ -671,12 +669,11 @@ namespace office365lib
                     oldOffset = view.Offset;
                     Write_trace("offset movement " + oldOffset.ToString());
                 } while (findResults.MoreAvailable);
-                FolderView s = new FolderView(Int32.MaxValue);
-                foreach (Folder fi in inbox.FindFolders(s).Folders)
+                foreach (Folder fi in boundfolder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                 {
                     try
                     {
-                        String foldern = inbox.DisplayName + "/" + fi.DisplayName;
+                        String foldern = boundfolder.DisplayName + "/" + fi.DisplayName;
                         String foldtyp = "";
                         try
                         {
@@ -719,10 +716,10 @@ namespace office365lib
         /// </summary>
         static private void ExportMIMEContact(ref ExchangeService service, string destination, ref Folder folderid, ref string error)
         {
-            Folder inbox = Folder.Bind(service, folderid.Id);
+            Folder boundfolder = Folder.Bind(service, folderid.Id);
             // savedfolder keeps the display name from the bind, and it is what the batch fallback
             // receives; the per-item exporters get folderid.DisplayName instead.
-            string savedfolder = inbox.DisplayName;
+            string savedfolder = boundfolder.DisplayName;
             ItemView view = new ItemView(100);
             FindItemsResults<Item> findResults = null;
             int oldOffset=0;
@@ -878,12 +875,11 @@ ItemSchema.MimeContent, ItemSchema.ItemClass, ItemSchema.Subject, ItemSchema.Sub
                 Write_trace("offset movement " + oldOffset.ToString());
             } while (findResults.MoreAvailable);
             // All direct subfolders of the contacts folder are listed in a single call.
-            FolderView s = new FolderView(Int32.MaxValue);
-            foreach (Folder fi in inbox.FindFolders(s).Folders)
+            foreach (Folder fi in boundfolder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
             {
                 try
                 {
-                    String foldern = inbox.DisplayName + "/" + fi.DisplayName;
+                    String foldern = boundfolder.DisplayName + "/" + fi.DisplayName;
                     String foldtyp = "";
                     try
                     {

@@ -225,7 +225,7 @@ namespace office365lib
         /// rethrown, so failures show up only through nErrorcount, the trace log and the message
         /// left in error.
         /// </summary>
-        private static void recursiveExporttaskITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+        private static void recursiveExporttaskITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -253,7 +253,7 @@ namespace office365lib
                                 // FindItems returns only ids and summary properties for the
                                 // current page. Full properties, including MIME content, come from
                                 // the BindToItems call below.
-                                findResults = task.FindItems(view);
+                                findResults = folder.FindItems(view);
                              
                                 // An empty folder skips item paging entirely but still goes on to
                                 // its subfolders.
@@ -281,13 +281,12 @@ namespace office365lib
                                     Write_trace("Enetred batchfailure update");
                                     // Exportonbatchfailure receives the folder and this page's
                                     // starting offset instead of any bound items.
-                                    Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                                    Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                                 }
                                 else
                                 {if (itemResponses.OverallResult == ServiceResult.Success || itemResponses.OverallResult == ServiceResult.Warning)
                                     {
 
-                                        Collection<EmailMessage> coll = new Collection<EmailMessage>();
                                         // Runs only when the batch result is Success or Warning,
                                         // and each response carries one bound item. If a response
                                         // has no item, the item throws inside the try and is
@@ -353,11 +352,9 @@ namespace office365lib
                                                         // MIME content through the base Item.
                                                         EmailMessage message = (EmailMessage)item;
                                                         if (message.Subject == null)
-                                                            writemailbytearray(message.MimeContent.Content, "No Subject"+itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                         (ServiceId)item.Id).UniqueId);
+                                                            writemailbytearray(message.MimeContent.Content, "No Subject"+itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                         else
-                                                            writemailbytearray(message.MimeContent.Content, message.Subject+itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                        (ServiceId)item.Id).UniqueId);
+                                                            writemailbytearray(message.MimeContent.Content, message.Subject+itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                     }
                                                     catch (Exception ex)
                                                     {
@@ -368,11 +365,9 @@ namespace office365lib
                                                         try
                                                         {
                                                             if (item.Subject == null)
-                                                                writemailbytearray(item.MimeContent.Content, "No Subject"+itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                            (ServiceId)item.Id).UniqueId);
+                                                                writemailbytearray(item.MimeContent.Content, "No Subject"+itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                             else
-                                                                writemailbytearray(item.MimeContent.Content, item.Subject+itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                            (ServiceId)item.Id).UniqueId);
+                                                                writemailbytearray(item.MimeContent.Content, item.Subject+itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                         }
                                                         catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                                         error = ex.Message;
@@ -398,7 +393,7 @@ namespace office365lib
                                 // even if others succeeded.
                                 if (itemResponses.OverallResult == ServiceResult.Error)
                                 {
-                                    Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                                    Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                                 }
                                 }
                                 // Advances past the items actually returned, even when the page
@@ -411,7 +406,7 @@ namespace office365lib
                       // A FolderView of Int32.MaxValue asks for all direct subfolders in one call.
                       // Subfolders are walked only after all item pages. Each one runs in its own
                       // try, so a failing subfolder does not stop its siblings.
-                      foreach (Folder fol in task.FindFolders(new FolderView(Int32.MaxValue)).Folders)
+                      foreach (Folder fol in folder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                     {
                         try
                         {
@@ -461,7 +456,7 @@ namespace office365lib
         /// own items. Its subfolders, however, are handed to recursiveExporttaskITEM, not to this
         /// method.
         /// </summary>
-        private static void recursiveExportNoteITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+        private static void recursiveExportNoteITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -482,7 +477,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking recursiveExporttaskITEM");
                         break;
                     }
-                    findResults = task.FindItems(view);
+                    findResults = folder.FindItems(view);
 
                     // An empty folder goes straight to its subfolders.
                     if (findResults.TotalCount <= 0)
@@ -504,14 +499,13 @@ namespace office365lib
                     {
                         Write_trace("Enetred batchfailure update");
                         // The page is handed over by its start offset, with no bound items.
-                        Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                        Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                     }
                     else
                     {
                         if (itemResponses.OverallResult == ServiceResult.Success || itemResponses.OverallResult == ServiceResult.Warning)
                         {
 
-                            Collection<EmailMessage> coll = new Collection<EmailMessage>();
                             // Entered only for Success or Warning results, with one response per
                             // item in the page.
                             foreach (GetItemResponse iRes in itemResponses)
@@ -562,11 +556,9 @@ namespace office365lib
                                             // to the base Item fallback below.
                                             EmailMessage message = (EmailMessage)item;
                                             if (message.Subject == null)
-                                                writemailbytearray(message.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                             (ServiceId)item.Id).UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                             else
-                                                writemailbytearray(message.MimeContent.Content, message.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                            (ServiceId)item.Id).UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, message.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                         }
                                         catch (Exception ex)
                                         {
@@ -575,11 +567,9 @@ namespace office365lib
                                             try
                                             {
                                                 if (item.Subject == null)
-                                                    writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                (ServiceId)item.Id).UniqueId);
+                                                    writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                 else
-                                                    writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                (ServiceId)item.Id).UniqueId);
+                                                    writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                             }
                                             catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                             error = ex.Message;
@@ -601,7 +591,7 @@ namespace office365lib
                         // Exportonbatchfailure.
                         if (itemResponses.OverallResult == ServiceResult.Error)
                         {
-                            Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                            Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                         }
                     }
                     // Moves past the items returned, whichever path the page took.
@@ -610,7 +600,7 @@ namespace office365lib
                     Write_trace("offset movement " + offset);
                 } while (findResults.MoreAvailable);
                 // All direct subfolders are fetched in one call, each handled in its own try.
-                foreach (Folder fol in task.FindFolders(new FolderView(Int32.MaxValue)).Folders)
+                foreach (Folder fol in folder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                 {
                     try
                     {
@@ -654,7 +644,7 @@ namespace office365lib
         /// to Exportindividualjournal. Unlike recursiveExportNoteITEM, it walks its subfolders
         /// itself, so journal items in subfolders reach the same branch.
         /// </summary>
-        private static void recursiveExportJournalITEM(ref ExchangeService service, Folder task, string destination, string parentfoler, ref string error)
+        private static void recursiveExportJournalITEM(ref ExchangeService service, Folder folder, string destination, string parentfoler, ref string error)
         {
             try
             {
@@ -671,7 +661,7 @@ namespace office365lib
                         Write_trace("nErrorcount reached breaking recursiveExporttaskITEM");
                         break;
                     }
-                    findResults = task.FindItems(view);
+                    findResults = folder.FindItems(view);
 
                     // An empty folder skips to its subfolders.
                     if (findResults.TotalCount <= 0)
@@ -693,14 +683,13 @@ namespace office365lib
                     {
                         Write_trace("Enetred batchfailure update");
                         // Exportonbatchfailure gets the folder and the page's start offset.
-                        Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                        Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                     }
                     else
                     {
                         if (itemResponses.OverallResult == ServiceResult.Success || itemResponses.OverallResult == ServiceResult.Warning)
                         {
 
-                            Collection<EmailMessage> coll = new Collection<EmailMessage>();
                             // Processed only for Success or Warning results.
                             foreach (GetItemResponse iRes in itemResponses)
                             {
@@ -756,11 +745,9 @@ namespace office365lib
                                             // the catch retries through the base Item.
                                             EmailMessage message = (EmailMessage)item;
                                             if (message.Subject == null)
-                                                writemailbytearray(message.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                             (ServiceId)item.Id).UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                             else
-                                                writemailbytearray(message.MimeContent.Content, message.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                            (ServiceId)item.Id).UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, message.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                         }
                                         catch (Exception ex)
                                         {
@@ -769,11 +756,9 @@ namespace office365lib
                                             try
                                             {
                                                 if (item.Subject == null)
-                                                    writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                (ServiceId)item.Id).UniqueId);
+                                                    writemailbytearray(item.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                                 else
-                                                    writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", (
-                                                (ServiceId)item.Id).UniqueId);
+                                                    writemailbytearray(item.MimeContent.Content, item.Subject + itemclass.ToLower(), ".eml", destination, parentfoler, "", item.Id.UniqueId);
                                             }
                                             catch (Exception e) { nErrorcount++; Write_trace("Error exporting unknown item " + e.ToString()); }
                                             error = ex.Message;
@@ -795,7 +780,7 @@ namespace office365lib
                         // instead of being exported item by item.
                         if (itemResponses.OverallResult == ServiceResult.Error)
                         {
-                            Exportonbatchfailure(ref service, ref task, offset, destination, parentfoler, ref error);
+                            Exportonbatchfailure(ref service, ref folder, offset, destination, parentfoler, ref error);
                         }
                     }
                     // Advances by the number of items returned on this page.
@@ -804,7 +789,7 @@ namespace office365lib
                     Write_trace("offset movement " + offset);
                 } while (findResults.MoreAvailable);
                 // Every direct subfolder comes back in one call and is handled in its own try.
-                foreach (Folder fol in task.FindFolders(new FolderView(Int32.MaxValue)).Folders)
+                foreach (Folder fol in folder.FindFolders(new FolderView(Int32.MaxValue)).Folders)
                 {
                     try
                     {
