@@ -100,8 +100,8 @@ namespace office365lib
                 try
                 {
                     my_data_xml = my_data_xml + "<totalwork>";
-                    string task_totalword = task.TotalWork.ToString();
-                    my_data_xml = my_data_xml + task_totalword + "</totalwork>";
+                    string task_totalwork = task.TotalWork.ToString();
+                    my_data_xml = my_data_xml + task_totalwork + "</totalwork>";
                 }
                 catch (Exception)
                 {
@@ -113,12 +113,12 @@ namespace office365lib
                     string tasklist = "";
                     // Companies are joined with a semicolon before each entry, so companies A and
                     // B become ";A;B"; an empty list leaves the element empty.
-                    StringList arrycomp = task.Companies;
-                    if (arrycomp.Count > 0)
+                    StringList companies = task.Companies;
+                    if (companies.Count > 0)
                     {
-                        for (int j = 0; j < arrycomp.Count; j++)
+                        for (int j = 0; j < companies.Count; j++)
                         {
-                            tasklist = tasklist + ";" + arrycomp[j];
+                            tasklist = tasklist + ";" + companies[j];
                         }
                     }
                     my_data_xml = my_data_xml + System.Security.SecurityElement.Escape(tasklist) + "</Listcomp>";
@@ -192,8 +192,8 @@ namespace office365lib
                 try
                 {
                     my_data_xml = my_data_xml + "<Status>";
-                    string task_mileage = task.Status.ToString();
-                    my_data_xml = my_data_xml + task_mileage + "</Status>";
+                    string task_status = task.Status.ToString();
+                    my_data_xml = my_data_xml + task_status + "</Status>";
                 }
                 catch (Exception)
                 {
@@ -277,7 +277,6 @@ namespace office365lib
                 Recurrence task_recurrence = task.Recurrence;
                 if (task_recurrence != null)
                 {
-                    Sensitivity Task_sensitivity = task.Sensitivity;
                     try
                     {
                         my_data_xml = my_data_xml + "<recurrence.StartDate>";
@@ -398,14 +397,14 @@ namespace office365lib
         {
             try
             {
-                Contact ticontact = (Microsoft.Exchange.WebServices.Data.Contact)item;
+                Contact contact = (Contact)item;
                 if (item.Subject == null)
                 {
-                    writemailbytearray(ticontact.MimeContent.Content, "No Subject", ".vcf", destination, displayname, "", item.Id.UniqueId);
+                    writemailbytearray(contact.MimeContent.Content, "No Subject", ".vcf", destination, displayname, "", item.Id.UniqueId);
                 }
                 else
                 {
-                    writemailbytearray(ticontact.MimeContent.Content, item.Subject, ".vcf", destination, displayname, "", item.Id.UniqueId);
+                    writemailbytearray(contact.MimeContent.Content, item.Subject, ".vcf", destination, displayname, "", item.Id.UniqueId);
                 }
             }
             catch (System.Exception ex)
@@ -429,11 +428,11 @@ namespace office365lib
                 // ItemView(100, offset) matches the page size used by ExportMAIL, so offset is the
                 // index of the first item of the failed page. For example, a failure on the third
                 // page refetches items 200 to 299.
-                ItemView iteview = new ItemView(100, offset);
-                FindItemsResults<Item> fei = folder.FindItems(iteview);
+                ItemView view = new ItemView(100, offset);
+                FindItemsResults<Item> findResults = folder.FindItems(view);
 
                 PropertySet props = null;
-                foreach (Item item in fei)
+                foreach (Item item in findResults)
                 {
                     // This is checked before every item: once the shared nErrorcount reaches
                     // nCount, the rest of the page is skipped.
@@ -477,7 +476,7 @@ namespace office365lib
                             // If this bind throws, the per-item catch below traces and counts it.
                             // Exportindividualcontact is therefore reached only for contacts that
                             // bind with these properties.
-                            Contact contct = Contact.Bind(service, item.Id, props);
+                            Contact.Bind(service, item.Id, props);
                             Exportindividualcontact(ref service, item, ref props, destination_folder, folderpath, ref error);
                         }
                         else if (itemclass.ToLower().Contains("ipm.task"))
@@ -495,14 +494,14 @@ namespace office365lib
                                 // null subject becomes No Subject, and a failure is counted in
                                 // nErrorcount.
                                 props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
-                                EmailMessage timessage = EmailMessage.Bind(service, item.Id, props);
-                                if (timessage.Subject == null)
+                                EmailMessage message = EmailMessage.Bind(service, item.Id, props);
+                                if (message.Subject == null)
                                 {
-                                    writemailbytearray(timessage.MimeContent.Content, "No Subject", ".eml", destination_folder, folderpath, "", item.Id.UniqueId);
+                                    writemailbytearray(message.MimeContent.Content, "No Subject", ".eml", destination_folder, folderpath, "", item.Id.UniqueId);
                                 }
                                 else
                                 {
-                                    writemailbytearray(timessage.MimeContent.Content, timessage.Subject, ".eml", destination_folder, folderpath, "", item.Id.UniqueId);
+                                    writemailbytearray(message.MimeContent.Content, message.Subject, ".eml", destination_folder, folderpath, "", item.Id.UniqueId);
                                 }
                             }
                             catch (System.Exception ex)
@@ -544,11 +543,11 @@ namespace office365lib
             {
                 Write_trace("Enter of Exportonbatchfailure:: ");
                 Write_trace("offset value from start " + offset);
-                ItemView iteview = new ItemView(100, offset);
-                FindItemsResults<Item> fei = folder.FindItems(iteview);
+                ItemView view = new ItemView(100, offset);
+                FindItemsResults<Item> findResults = folder.FindItems(view);
 
                 PropertySet props = null;
-                foreach (Item item in fei)
+                foreach (Item item in findResults)
                 {
                     if (nErrorcount >= nCount)
                     {
@@ -647,7 +646,7 @@ namespace office365lib
                 string extension_type = "";
                 // The switch compares the lowercase class against each literal in full.
                 // ipm.note.secure.sign is the only note variant with its own extension.
-                switch (itemclass.ToLower().ToString())
+                switch (itemclass.ToLower())
                 {
                     case "ipm.abchperson":
                         extension_type = ".eml.abchperson";
@@ -692,14 +691,14 @@ namespace office365lib
                     // The item is first treated as an EmailMessage. If the cast fails because the
                     // item is another type, the catch repeats the same export from the base Item,
                     // which still needs MimeContent to be loaded on it.
-                    Microsoft.Exchange.WebServices.Data.EmailMessage timessage = (Microsoft.Exchange.WebServices.Data.EmailMessage)item;
-                    if (timessage.Subject == null)
+                    EmailMessage message = (EmailMessage)item;
+                    if (message.Subject == null)
                     {
-                        writemailbytearray(timessage.MimeContent.Content, "No Subject", extension_type, destination, displayname, "", item.Id.UniqueId);
+                        writemailbytearray(message.MimeContent.Content, "No Subject", extension_type, destination, displayname, "", item.Id.UniqueId);
                     }
                     else
                     {
-                        writemailbytearray(timessage.MimeContent.Content, timessage.Subject, extension_type, destination, displayname, "", item.Id.UniqueId);
+                        writemailbytearray(message.MimeContent.Content, message.Subject, extension_type, destination, displayname, "", item.Id.UniqueId);
                     }
                 }
                 catch (System.Exception ex)
@@ -734,12 +733,9 @@ namespace office365lib
         {
             try
             {
-                string folderclass = folder.FolderClass;
-
                 Console.WriteLine(
                     "\nName: " + folder.DisplayName +
                     "\n  Id: " + folder.Id);
-                string folderName = folder.DisplayName;
 
                 // The view starts at offset 0, and its Offset is advanced at the bottom of each
                 // pass. offset mirrors it, so the fallback always receives the start of the page
@@ -757,7 +753,7 @@ namespace office365lib
                     }
                     findResults = folder.FindItems(itemView);
                     PropertySet propertySet = new PropertySet(ItemSchema.MimeContent, ItemSchema.Id, ItemSchema.Subject, ItemSchema.ItemClass);
-                    ServiceResponseCollection<GetItemResponse> ei = null;
+                    ServiceResponseCollection<GetItemResponse> responses = null;
                     // An empty folder leaves the paging loop at once, but its subfolders are still
                     // processed below.
                     if (findResults.TotalCount <= 0)
@@ -766,15 +762,15 @@ namespace office365lib
                     }
                     try
                     {
-                        // One round trip binds the whole page. If it throws, ei stays null and the
+                        // One round trip binds the whole page. If it throws, responses stays null and the
                         // page goes to the one-by-one fallback.
-                        ei = service.BindToItems(findResults.Select(item => item.Id), propertySet);
+                        responses = service.BindToItems(findResults.Select(item => item.Id), propertySet);
                     }
                     catch (System.Exception ex)
                     {
                         Write_trace("failure of batch update:: " + ex.ToString());
                     }
-                    if (ei == null)
+                    if (responses == null)
                     {
                         Exportonbatchfailure(ref service, ref folder, offset, destination_folder, folder.DisplayName, ref error);
                         Write_trace("offset movement " + itemView.Offset);
@@ -784,9 +780,9 @@ namespace office365lib
                         // Success and Warning both walk the responses. Under Warning, any response
                         // that throws while being read is caught per item and only written to the
                         // console, without counting.
-                        if (ei.OverallResult == ServiceResult.Success || ei.OverallResult == ServiceResult.Warning)
+                        if (responses.OverallResult == ServiceResult.Success || responses.OverallResult == ServiceResult.Warning)
                         {
-                            foreach (GetItemResponse propResponse in ei)
+                            foreach (GetItemResponse propResponse in responses)
                             {
                                 try
                                 {
@@ -843,14 +839,14 @@ namespace office365lib
                                             // subject Hello with class IPM.Note is passed as
                                             // Helloipm.note; the fallback in the catch inserts a
                                             // space and gives Hello ipm.note.
-                                            Microsoft.Exchange.WebServices.Data.EmailMessage timessage = (Microsoft.Exchange.WebServices.Data.EmailMessage)Individualitem;
-                                            if (timessage.Subject == null)
+                                            EmailMessage message = (EmailMessage)Individualitem;
+                                            if (message.Subject == null)
                                             {
-                                                writemailbytearray(timessage.MimeContent.Content, "No Subject" + itemclass.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, "No Subject" + itemclass.ToLower(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(timessage.MimeContent.Content, timessage.Subject + itemclass.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
+                                                writemailbytearray(message.MimeContent.Content, message.Subject + itemclass.ToLower(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
                                             }
                                         }
                                         catch (System.Exception ex)
@@ -861,11 +857,11 @@ namespace office365lib
                                             // without touching nErrorcount.
                                             if (Individualitem.Subject == null)
                                             {
-                                                writemailbytearray(Individualitem.MimeContent.Content, "No Subject " + itemclass.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
+                                                writemailbytearray(Individualitem.MimeContent.Content, "No Subject " + itemclass.ToLower(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
                                             }
                                             else
                                             {
-                                                writemailbytearray(Individualitem.MimeContent.Content, Individualitem.Subject + " " + itemclass.ToLower().ToString(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
+                                                writemailbytearray(Individualitem.MimeContent.Content, Individualitem.Subject + " " + itemclass.ToLower(), ".eml", destination_folder, folder.DisplayName, "", Individualitem.Id.UniqueId);
                                             }
                                             error = ex.Message;
                                             Write_trace("unknown item in ExportMail" + ex.ToString());
@@ -883,7 +879,7 @@ namespace office365lib
                         }
                         // An overall Error skips the walk above and sends the whole page to the
                         // fallback, which refetches it from offset.
-                        if (ei.OverallResult == ServiceResult.Error)
+                        if (responses.OverallResult == ServiceResult.Error)
                         {
                             Write_trace("service failure ServiceResult.Error ");
                             Write_trace("offset movement " + offset);
@@ -905,7 +901,6 @@ namespace office365lib
                 {
                     try
                     {
-                        string destination_folder2 = destination_folder;
                         string folderclass_subs = "";
                         try
                         {
@@ -928,7 +923,7 @@ namespace office365lib
                         string folderpath_sub = folder.DisplayName + "/" + subs.DisplayName;
                         Write_trace("Entered backup mails for folder" + folderpath_sub);
                         write_todestination(destination_folder, folderpath_sub, folderclass_subs);
-                        recursiveExportMAIL(ref service, subs, destination_folder2, folderpath_sub, ref error);
+                        recursiveExportMAIL(ref service, subs, destination_folder, folderpath_sub, ref error);
                     }
                     catch (System.Exception ex)
                     {
