@@ -30,13 +30,13 @@ namespace office365lib
         {
             // The suffix keeps entry names apart when two items share a subject; it stays empty if
             // building it fails, and then only the subject tells entries apart.
-            string strguid = "";
+            string strtimenow = "";
             try
             {
                 // Milliseconds since DateTime.MinValue, followed by zipcount, which counts calls
                 // since the last successful save. Two saved items in the same millisecond share
                 // the suffix, and the second takes the "-Extra Item" name below.
-                strguid = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + zipcount.ToString(); }
+                strtimenow = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + zipcount.ToString(); }
             catch (Exception ex) { }
             // Characters that are invalid in Windows file names become spaces, so the subject can
             // serve as an entry and file name when extracted; an empty subject is left as it is.
@@ -77,21 +77,20 @@ namespace office365lib
                     {
                         try
                         {
-                            string a2 = destination_temp.Substring(slashpos);
-                            sTotalfilepath = sTotalfilepath + "#" + a2;
+                            string pathname = destination_temp.Substring(slashpos);
+                            sTotalfilepath = sTotalfilepath + "#" + pathname;
                         }
                         catch (Exception ex) { }
                     }
                     // New part names come from countzip: for "C:\bk\box.ofl" with countzip 1 the
                     // next part is "C:\bk\box_1.ofl" and countzip becomes 2; the next rollover
                     // cuts at the last "_" and gives "C:\bk\box_2.ofl".
-                    Int32 t = 0;
-                    t = destination_temp.LastIndexOf('.');
-                    if (t > 0)
+                    int lastindex = destination_temp.LastIndexOf('.');
+                    if (lastindex > 0)
                     {
                         if (countzip == 1)
                         {
-                            destination_temp = destination_temp.Substring(0, t) + "_" + countzip.ToString() + ".ofl";
+                            destination_temp = destination_temp.Substring(0, lastindex) + "_" + countzip.ToString() + ".ofl";
                             countzip++;
                         }
 
@@ -100,20 +99,18 @@ namespace office365lib
                             // From the second part on, the name is cut at the last underscore to
                             // replace the previous part number; if there is none, it falls back to
                             // cutting at the extension dot.
-                            t = 0;
-                            t = destination_temp.LastIndexOf("_");
-                            if (t > 0)
+                            lastindex = destination_temp.LastIndexOf("_");
+                            if (lastindex > 0)
                             {
-                                destination_temp = destination_temp.Substring(0, t) + "_" + countzip.ToString() + ".ofl";
+                                destination_temp = destination_temp.Substring(0, lastindex) + "_" + countzip.ToString() + ".ofl";
                                 countzip++;
                             }
                             else
                             {
-                                t = 0;
-                                t = destination_temp.LastIndexOf(".");
-                                if (t > 0)
+                                lastindex = destination_temp.LastIndexOf(".");
+                                if (lastindex > 0)
                                 {
-                                    destination_temp = destination_temp.Substring(0, t) + "_" + countzip.ToString() + ".ofl";
+                                    destination_temp = destination_temp.Substring(0, lastindex) + "_" + countzip.ToString() + ".ofl";
                                     countzip++;
                                 }
                             }
@@ -150,40 +147,40 @@ namespace office365lib
                                 // catch retries with an "-Extra Item" name; if that also fails,
                                 // the outer catch drops the sidecar and the main entry is still
                                 // written.
-                                try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + ".taskprop", AttendeeeString); }
+                                try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + ".taskprop", AttendeeeString); }
                                 catch(Exception ex)
                                 {
-                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + "-Extra Item.taskprop", AttendeeeString);
-                                    Write_trace("Error in updating Zip with extra item"+ex.ToString()+ " Path" + folderpath + "/" + subjectname + "-" + strguid + "-taskprop");
+                                    zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item.taskprop", AttendeeeString);
+                                    Write_trace("Error in updating Zip with extra item"+ex.ToString()+ " Path" + folderpath + "/" + subjectname + "-" + strtimenow + "-taskprop");
                                 }
                             }
                             else
                             {
                                 if(mailformat==".vcf")
                                 {
-                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + ".vcfprop", AttendeeeString); }
+                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + ".vcfprop", AttendeeeString); }
                                     catch (Exception ex)
                                     {
-                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid+"-Extra Item.vcfprop", AttendeeeString);
-                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + "-vcfprop");
+                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow+"-Extra Item.vcfprop", AttendeeeString);
+                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow + "-vcfprop");
                                     }
                                 }
                                 else if(mailformat==".note")
                                 {
-                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + ".noteprop", AttendeeeString); }
+                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + ".noteprop", AttendeeeString); }
                                     catch (Exception ex)
                                     {
-                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + "-Extra Item.noteprop", AttendeeeString);
-                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + "-noteprop");
+                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item.noteprop", AttendeeeString);
+                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow + "-noteprop");
                                     }
                                 }
                                 else
                                 {
-                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + ".attendee", AttendeeeString); }
+                                    try { zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + ".attendee", AttendeeeString); }
                                     catch (Exception ex)
                                     {
-                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + "-Extra Item.attendee", AttendeeeString);
-                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + "-Extra Item.attendee");
+                                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item.attendee", AttendeeeString);
+                                        Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item.attendee");
                                     }
                                 }
                             }
@@ -194,13 +191,13 @@ namespace office365lib
                     {
                         // The main entry shares its base name with the sidecar, which pairs the
                         // two by name.
-                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + mailformat, content);
+                        zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + mailformat, content);
                         // The item id is recorded only when it is longer than 10 characters, keyed
                         // by the entry name, so a restore can map the archived entry back to the
                         // mailbox item; a failing Add is ignored.
                         if(itemid.Length>10)
                         {
-                            try { Guid_hash.Add(folderpath + "/" + subjectname + "-" + strguid + mailformat, itemid); }
+                            try { Guid_hash.Add(folderpath + "/" + subjectname + "-" + strtimenow + mailformat, itemid); }
                             catch (Exception ex) { }
                         }
                     }
@@ -211,8 +208,8 @@ namespace office365lib
                             // On a name clash the content goes in under an "-Extra Item" name, and
                             // that name is never added to Guid_hash. When that name is taken too,
                             // the outer catch traces the item and it is not counted as saved.
-                            zip.AddEntry(folderpath + "/" + subjectname + "-" + strguid + "-Extra Item" + mailformat, content);
-                            Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + "-Extra Item" + mailformat);
+                            zip.AddEntry(folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item" + mailformat, content);
+                            Write_trace("Error in updating Zip with extra item" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow + "-Extra Item" + mailformat);
                         }
                         catch (Exception ext) { throw; }
                     }
@@ -245,7 +242,7 @@ namespace office365lib
                         nErrorcount = 5001;
                     }
                 }
-                Write_trace("Error in updating Zip" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strguid + mailformat);
+                Write_trace("Error in updating Zip" + ex.ToString() + " Path" + folderpath + "/" + subjectname + "-" + strtimenow + mailformat);
             }
         
     }
@@ -279,7 +276,7 @@ namespace office365lib
                     // The folder also appears as an explicit directory entry, so empty mailbox
                     // folders survive in the archive.
                     zip.AddDirectoryByName(filepath);
-                    zip.AddEntry(filepath + "/" + "fldcls.txt" + "", content);
+                    zip.AddEntry(filepath + "/" + "fldcls.txt", content);
                     // These statics hold the most recently written folder and its class.
                     splitfolderpath = filepath;
                     splitfoldercontent = content;
@@ -373,12 +370,12 @@ namespace office365lib
                     // item.
                     if (response.OverallResult == ServiceResult.Success || response.OverallResult == ServiceResult.Warning)
                     {
-                        foreach (GetItemResponse getChatResponse in response)
+                        foreach (GetItemResponse getItemResponse in response)
                         {
                             try
                             {
-                                Item item = getChatResponse.Item;
-                                String itemClass = (item.ItemClass).ToString();
+                                Item item = getItemResponse.Item;
+                                String itemClass = item.ItemClass;
                                 // Dispatch matches substrings of the lowercased class, so
                                 // subclasses such as "ipm.note.something" go to the same exporter
                                 // as their base class, and the order of the checks decides which
@@ -431,10 +428,10 @@ namespace office365lib
                                         // tagged with its class in the entry name.
                                         EmailMessage email = (EmailMessage)item;
                                         if (email.Subject == null)
-                                            office365bkp.writemailbytearray(email.MimeContent.Content, "No subject"+itemClass.ToLower().ToString(),
+                                            office365bkp.writemailbytearray(email.MimeContent.Content, "No subject"+itemClass.ToLower(),
                                                 ".eml", destination, parentfolderdisplay, "",item.Id.UniqueId);
                                         else
-                                            office365bkp.writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemClass.ToLower().ToString(),
+                                            office365bkp.writemailbytearray(email.MimeContent.Content, email.Subject + " " + itemClass.ToLower(),
                                                 ".eml", destination, parentfolderdisplay,"", item.Id.UniqueId);
                                     }
                                     catch (Exception ex)
@@ -442,10 +439,10 @@ namespace office365lib
                                         // A failure inside this fallback is not caught here; it
                                         // reaches the per-item catch, and the item is skipped.
                                         if (item.Subject == null)
-                                            office365bkp.writemailbytearray(item.MimeContent.Content, "No subject" + itemClass.ToLower().ToString(),
+                                            office365bkp.writemailbytearray(item.MimeContent.Content, "No subject" + itemClass.ToLower(),
                                                ".eml", destination, parentfolderdisplay,"", item.Id.UniqueId);
                                         else
-                                            office365bkp.writemailbytearray(item.MimeContent.Content, item.Subject + " " + itemClass.ToLower().ToString(),
+                                            office365bkp.writemailbytearray(item.MimeContent.Content, item.Subject + " " + itemClass.ToLower(),
                                                 ".eml", destination, parentfolderdisplay,"", item.Id.UniqueId);
                                         error = ex.Message;
                                         Write_trace("unknown item in recursiveMIMEAppointment");
@@ -528,7 +525,6 @@ namespace office365lib
             {
 
               Write_trace("Entered recursiveExportMAIL for folder " + parentfolderdisplay);
-                string foldertype = folder.FolderClass;
                 ItemView view = new ItemView(100);
                 
                 FindItemsResults<Item> findResults = null;
@@ -569,12 +565,12 @@ namespace office365lib
                             // is read, and the per-item catch below logs them and skips them.
                             if (response.OverallResult == ServiceResult.Success || response.OverallResult == ServiceResult.Warning)
                             {
-                                foreach (GetItemResponse getChatResponse in response)
+                                foreach (GetItemResponse getItemResponse in response)
                                 {
                                     try
                                     {
-                                        Item email = getChatResponse.Item;
-                                        String itemClass = email.ItemClass.ToString();
+                                        Item email = getItemResponse.Item;
+                                        String itemClass = email.ItemClass;
                                         // Like the appointment walk, this matches substrings of
                                         // the lowercased class, so the order of checks decides
                                         // where a class goes.
@@ -638,12 +634,12 @@ namespace office365lib
                                                 // If the cast to EmailMessage fails, the catch
                                                 // writes the base item's MIME content with the
                                                 // lowercased class added to the subject.
-                                                EmailMessage email1 = (EmailMessage)email;
-                                                if (email1.Subject == null)
-                                                    office365bkp.writemailbytearray(email1.MimeContent.Content, "No Subject",
+                                                EmailMessage message = (EmailMessage)email;
+                                                if (message.Subject == null)
+                                                    office365bkp.writemailbytearray(message.MimeContent.Content, "No Subject",
                                                         ".eml", destination_folder, parentfolderdisplay, "",email.Id.UniqueId);
                                                 else
-                                                    office365bkp.writemailbytearray(email1.MimeContent.Content, email1.Subject,
+                                                    office365bkp.writemailbytearray(message.MimeContent.Content, message.Subject,
                                                         ".eml", destination_folder, parentfolderdisplay, "", email.Id.UniqueId);
                                             }
                                             catch (Exception ex)

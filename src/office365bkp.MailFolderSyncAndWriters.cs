@@ -40,11 +40,8 @@ namespace office365lib
             // argument.
             try
             {
-                string foldercls = folder.FolderClass;
-                string foldername = folder.DisplayName;
                 string strfolder = "";
 
-                ItemView iv = new ItemView(100);
                 long summ = 0;
                 // These static counters are reset here for this folder and again for each
                 // subfolder, so the "Items backedup" count traced after each folder starts from
@@ -58,8 +55,6 @@ namespace office365lib
                 int pos = destination_folder.LastIndexOf('\\');
                 if (pos > 0)
                 {
-                    string pathname = destination_folder.Substring(0, pos);
-
                     strfolder = folder.DisplayName;
                     try
                     {
@@ -74,12 +69,12 @@ namespace office365lib
                     {
 
                     }
-                    StringBuilder my_ini_str1 = new StringBuilder(2550);
+                    StringBuilder syncstatebuilder = new StringBuilder(2550);
                     // The Win32 call reads key strfolder from section "Sync" of inipath into a
                     // 2550-character buffer and returns the "" default when the key or the file is
                     // missing.
-                    GetPrivateProfileString("Sync", strfolder, "", my_ini_str1, 2550, inipath);
-                    string outres = my_ini_str1.ToString();
+                    GetPrivateProfileString("Sync", strfolder, "", syncstatebuilder, 2550, inipath);
+                    string outres = syncstatebuilder.ToString();
                     // A non-empty value is the opaque sync state from an earlier run, which lets
                     // EWS return only the changes made since then.
                     if (outres.Length > 0)
@@ -311,7 +306,6 @@ namespace office365lib
                 // as does one whose destination has no backslash, like the read at the top.
                 if (objstate != null && pos1 > 0)
                 {
-                    string pathname = destination_folder.Substring(0, pos1);
                     Write_trace("Sync state update folder " + folder.DisplayName);
                     // The state is written under the same key derived above, so the lookup at the
                     // top of this method finds it on the next run.
@@ -327,16 +321,12 @@ namespace office365lib
 
                 // All direct subfolders are requested in one view, and each is exported through
                 // recursiveExportFolders with a path built from this folder's name.
-                FolderView fw = new FolderView(int.MaxValue);
-
-                FindFoldersResults ffres = folder.FindFolders(fw);
-                foreach (Folder f in ffres.Folders)
+                foreach (Folder f in folder.FindFolders(new FolderView(int.MaxValue)).Folders)
                 {
                     itemnumber = 0;
                     errornumber = 0;
                     try
                     {
-                        string temppath = destination_folder;
                         string folderclass = "";
                         // FolderClass is read in its own try so that a missing class does not skip
                         // the subfolder; an empty or one-character class falls back to "IPF.Note",
@@ -362,7 +352,7 @@ namespace office365lib
 
                         write_todestination(destination_folder, tempfolder, folderclass);
 
-                        recursiveExportFolders(ref service, f, temppath, tempfolder, ref error);
+                        recursiveExportFolders(ref service, f, destination_folder, tempfolder, ref error);
 
                         Write_trace("Items backedup " + itemnumber.ToString());
                         Write_trace("Completed backup of folder " + tempfolder);
@@ -405,7 +395,7 @@ namespace office365lib
 
             //create an appointment that will be used for binding to either the single appointment
             //or the master recurrence
-            Microsoft.Exchange.WebServices.Data.Appointment LargestAppID = new Microsoft.Exchange.WebServices.Data.Appointment(service);
+            Microsoft.Exchange.WebServices.Data.Appointment recurringMaster = new Microsoft.Exchange.WebServices.Data.Appointment(service);
 
             // Create a Property set of properties that we want to get for single occurrences and for recurring series', respectively
             PropertySet SinglePS = new PropertySet(AppointmentSchema.AppointmentType,
@@ -424,7 +414,7 @@ namespace office365lib
             {
                 case AppointmentType.RecurringMaster:
                     //if we bind to the master recurrence, we can use it as is, since it already contains the associated information we need 
-                    LargestAppID = Appointment.Bind(service, itemId, SinglePS);
+                    recurringMaster = Appointment.Bind(service, itemId, SinglePS);
                     break;
 
                 case AppointmentType.Single:
@@ -434,35 +424,35 @@ namespace office365lib
 
                 case AppointmentType.Occurrence:
                     //if we bind an occurrence we bind to its recurring master
-                    LargestAppID = Appointment.BindToRecurringMaster(service, itemId, SinglePS);
+                    recurringMaster = Appointment.BindToRecurringMaster(service, itemId, SinglePS);
                     break;
 
                 case AppointmentType.Exception:
                     //if we bind to the exception occurrence, we bind to its recurring master
-                    LargestAppID = Appointment.BindToRecurringMaster(service, itemId, SinglePS);
+                    recurringMaster = Appointment.BindToRecurringMaster(service, itemId, SinglePS);
                     break;
 
             }
 
             {
                 //retrieve start and end times
-                DateTime start = LargestAppID.FirstOccurrence.Start;
+                DateTime start = recurringMaster.FirstOccurrence.Start;
                 // FirstOccurrence and LastOccurrence are loaded by SinglePS and give the starts of
                 // the series' first and last occurrences.
-                DateTime end = LargestAppID.LastOccurrence.Start;
+                DateTime end = recurringMaster.LastOccurrence.Start;
 
                 //print out series info
-                Console.WriteLine("Information for the {0} recurring series:", LargestAppID.Subject);
-                Console.WriteLine("The start time for the first appointment with id \t{0} was on \t{1}.", LargestAppID.FirstOccurrence.ItemId.ToString().Substring(144), LargestAppID.FirstOccurrence.Start.ToString());
+                Console.WriteLine("Information for the {0} recurring series:", recurringMaster.Subject);
+                Console.WriteLine("The start time for the first appointment with id \t{0} was on \t{1}.", recurringMaster.FirstOccurrence.ItemId.ToString().Substring(144), recurringMaster.FirstOccurrence.Start.ToString());
                 Console.WriteLine("The start time for the last appointment with id \t{0} will be on \t{1}.",
-                                  LargestAppID.LastOccurrence.ItemId.ToString().Substring(144), LargestAppID.LastOccurrence.Start.ToString());
+                                  recurringMaster.LastOccurrence.ItemId.ToString().Substring(144), recurringMaster.LastOccurrence.Start.ToString());
                 // ModifiedOccurrences and DeletedOccurrences are null when the series has none, so
                 // "no" is printed instead of a count.
-                Console.WriteLine("There are {0} modified occurrences and {1} deleted occurrences.", LargestAppID.ModifiedOccurrences == null ? "no" :
-                                  LargestAppID.ModifiedOccurrences.Count.ToString(), LargestAppID.DeletedOccurrences == null ? "no" : LargestAppID.DeletedOccurrences.Count.ToString());
+                Console.WriteLine("There are {0} modified occurrences and {1} deleted occurrences.", recurringMaster.ModifiedOccurrences == null ? "no" :
+                                  recurringMaster.ModifiedOccurrences.Count.ToString(), recurringMaster.DeletedOccurrences == null ? "no" : recurringMaster.DeletedOccurrences.Count.ToString());
 
                 //use BindToOccurrence to look at this occurrence outside of the context of its recurrence series
-                Microsoft.Exchange.WebServices.Data.Appointment app = Appointment.BindToOccurrence(service, LargestAppID.Id, 1,
+                Microsoft.Exchange.WebServices.Data.Appointment app = Appointment.BindToOccurrence(service, recurringMaster.Id, 1,
                     new PropertySet(AppointmentSchema.AppointmentType, AppointmentSchema.Start)
                     );
 
@@ -470,7 +460,7 @@ namespace office365lib
                 // and its start is compared with FirstOccurrence.Start.
                 Console.WriteLine("Compare the start times for a recurring master's first occurrence and the occurrence found at index 1 using the BindToOccurrence method:");
                 Console.WriteLine("The appointment at index 1 has a start time of\t\t\t\t {0}\nWhich matches that of the first occurrence on the recurring master: \t {1}",
-                                  app.Start.ToString(), LargestAppID.FirstOccurrence.Start.ToString());
+                                  app.Start.ToString(), recurringMaster.FirstOccurrence.Start.ToString());
             }
 
             }
@@ -535,8 +525,6 @@ namespace office365lib
                 // Check for the overall success of the individual responses.
                 else if (itemResponses.OverallResult == ServiceResult.Success || itemResponses.OverallResult == ServiceResult.Warning)
                 {
-                    // Create a collection to hold the retrieved email messages
-                    Collection<EmailMessage> emailMessages = new Collection<EmailMessage>();
                     // Warning is accepted along with Success, so a page where only some items
                     // failed is still exported item by item; a failure on one item is printed,
                     // traced and counted, and the loop continues.
@@ -594,11 +582,11 @@ namespace office365lib
                                     // written as .eml, with "No Subject" when the subject is null;
                                     // the cast throws for items that are not EmailMessage, which
                                     // sends them to the catch below.
-                                    EmailMessage bind = (EmailMessage)eitem;
-                                    if (bind.Subject == null)
-                                        writemailbytearray(bind.MimeContent.Content, "No Subject", ".eml", destination, ofolder.DisplayName, "", eitem.Id.UniqueId);
+                                    EmailMessage message = (EmailMessage)eitem;
+                                    if (message.Subject == null)
+                                        writemailbytearray(message.MimeContent.Content, "No Subject", ".eml", destination, ofolder.DisplayName, "", eitem.Id.UniqueId);
                                     else
-                                        writemailbytearray(bind.MimeContent.Content, bind.Subject, ".eml", destination, ofolder.DisplayName, "", eitem.Id.UniqueId);
+                                        writemailbytearray(message.MimeContent.Content, message.Subject, ".eml", destination, ofolder.DisplayName, "", eitem.Id.UniqueId);
                                 }
                                 catch (Exception ex)
                                 {
@@ -648,10 +636,9 @@ namespace office365lib
 
             //exportmime for subfolders
 
-            FindFoldersResults ffres = ofolder.FindFolders(new FolderView(int.MaxValue));
 
             // Iterate through the subfolders
-            foreach (Folder f in ffres.Folders)
+            foreach (Folder f in ofolder.FindFolders(new FolderView(int.MaxValue)).Folders)
             {
 
                 // Subfolders get the same class default as in ExportMAILFolders and are exported
@@ -676,7 +663,7 @@ namespace office365lib
                     {
                         folderclass = "IPF.Note";
                     }
-                    write_todestination(destination, tempfolder, folderclass.ToString());
+                    write_todestination(destination, tempfolder, folderclass);
                     Write_trace("Entered backup mails for folder" + tempfolder);
                     RecursiveMIMEAppointment(ref service, f, destination, tempfolder, ref error);
 
@@ -841,8 +828,7 @@ namespace office365lib
                 // countzip moves on to 4 only once that archive is full too.
                 if (File.Exists(destination) && (fileinfo1.Length >= 524288000))
                 {
-                    int lastindex = 0;
-                    lastindex = destination.LastIndexOf('.');
+                    int lastindex = destination.LastIndexOf('.');
                     if (lastindex > 0)
                     {
                         string startpath = destination.Substring(0, lastindex);
@@ -979,9 +965,9 @@ namespace office365lib
             // are ignored.
             try
             {
-                StringBuilder my_ini_str1 = new StringBuilder(2550);
-                GetPrivateProfileString("Backup", "Filepath", "", my_ini_str1, 2550, destination + "\\backup.ini");
-                string outres = my_ini_str1.ToString();
+                StringBuilder inibuilder = new StringBuilder(2550);
+                GetPrivateProfileString("Backup", "Filepath", "", inibuilder, 2550, destination + "\\backup.ini");
+                string outres = inibuilder.ToString();
                 if (outres.Length > 0)
                 {
                     outres = outres + "#" + countfile;
@@ -1051,8 +1037,7 @@ namespace office365lib
                     {
                         try
                         {
-                            destination_temp.Substring((0), (pos));
-                            string pathname = destination_temp.Substring((pos));
+                            string pathname = destination_temp.Substring(pos);
                             sTotalfilepath = sTotalfilepath + "#" + pathname;
                         }
                         catch (Exception)
@@ -1060,8 +1045,7 @@ namespace office365lib
 
                         }
                     }
-                    int lastindex = 0;
-                    lastindex = destination_temp.LastIndexOf('.');
+                    int lastindex = destination_temp.LastIndexOf('.');
                     if (lastindex > 0)
                     {
                         // With countzip 1 the extension is replaced, so "D:\bk\mail.ofl" becomes
@@ -1077,7 +1061,6 @@ namespace office365lib
                         }
                         else
                         {
-                            lastindex = 0;
                             lastindex = destination_temp.LastIndexOf("_");
                             if (lastindex > 0)
                             {
@@ -1086,7 +1069,6 @@ namespace office365lib
                             }
                             else
                             {
-                                lastindex = 0;
                                 lastindex = destination_temp.LastIndexOf(".");
                                 if (lastindex > 0)
                                 {
