@@ -39,29 +39,23 @@ namespace office365lib
                 itemnumber = 0;
                 errornumber = 0;
                 Write_trace("Entered recursiveExportMAIL for folder " + parentfolderdisplay);
-                string folderclass = folder.FolderClass;
-                ItemView itemview;
                 PropertySet itemproperty;
-                itemview = new ItemView(100);
-                string strdestination = "";
                 string syncState = null;
-                long userlimit = 0;
+                long changecount = 0;
                 StringBuilder syncstatebuilder = new StringBuilder(2550);
-                ItemChange item;
-                strdestination = parentfolderdisplay;
+                string strfolder = parentfolderdisplay;
                 try
                 {
                     // The ini key for this folder is its display path with every '/' replaced by
                     // the backspace character. The same key is rebuilt before the state is written
                     // back.
-                    strdestination = strdestination.Replace('/', '\b');
+                    strfolder = strfolder.Replace('/', '\b');
                 }
                 catch (System.Exception) { }
-                int n = destination_folder.LastIndexOf('\\');
                 Write_trace("INI path in recursive folder" + inipath);
                 // An empty result leaves syncState null, which makes SyncFolderItems start from
                 // the beginning, so a folder with no saved state is exported in full.
-                GetPrivateProfileString("Sync", strdestination, "", syncstatebuilder, 2550, inipath);
+                GetPrivateProfileString("Sync", strfolder, "", syncstatebuilder, 2550, inipath);
                 string data = syncstatebuilder.ToString();
                 if (data.Length > 0)
                 {
@@ -131,15 +125,13 @@ namespace office365lib
                         }
                         try
                         {
-                            item = change;
                             // A change without a loaded item is skipped rather than passed to the
                             // exporters.
-                            if (item.Item == null)
+                            if (change.Item == null)
                             {
                                 continue;
                             }
-                            string itemclass;
-                            itemclass = item.Item.ItemClass;
+                            string itemclass = change.Item.ItemClass;
                             // The class is matched by lower-case substring, and the first branch
                             // that matches wins. For example, "IPM.Note.Custom" reaches the mail
                             // branch, and a class containing "ipm.task" is taken by the task
@@ -152,7 +144,7 @@ namespace office365lib
                                     // failure here is the only per-item error in this loop that
                                     // raises nErrorcount and stores its message in error.
                                     itemproperty = new PropertySet(ItemSchema.MimeContent, ItemSchema.Id, ItemSchema.Subject, ItemSchema.ItemClass);
-                                    Exportindividualnotes(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                    Exportindividualnotes(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                                 }
                                 catch (System.Exception exp)
                                 {
@@ -163,38 +155,38 @@ namespace office365lib
                             }
                             else if (itemclass.ToLower().Contains("ipm.appointment"))
                             {
-                                Exportindividualappointment(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                Exportindividualappointment(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
                             else if (itemclass.ToLower().Contains("ipm.contact"))
                             {
                                 // Contacts get their own set with MimeContent, subject and class,
                                 // which also stays in itemproperty for the rest of the batch.
                                 itemproperty = new PropertySet(ItemSchema.MimeContent, ItemSchema.MimeContent, ItemSchema.Subject, ItemSchema.ItemClass);
-                                Exportindividualcontact(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                Exportindividualcontact(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
                             else if (itemclass.ToLower().Contains("ipm.task") && !itemclass.ToLower().Contains("ipm.taskrequest"))
                             {
-                                Exportindividualtask(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                Exportindividualtask(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
                             else if (itemclass.ToLower().Contains("ipm.note"))
                             {
-                                ExportindividualMail(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                ExportindividualMail(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
                             else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                             {
                                 Write_trace("Entered ipm.schedule.meeting in Appointment");
-                                Exportindividualmeeting(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, itemclass, ref error);
+                                Exportindividualmeeting(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, itemclass, ref error);
                             }
                             else if (itemclass.ToLower().Contains("ipm.taskrequest"))
                             {
                                 Write_trace("Entered ipm.taskrequest in Appointment");
-                                Exportindividualtaskrequest(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, itemclass, ref error);
+                                Exportindividualtaskrequest(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, itemclass, ref error);
                             }
                             else
                             {
                                 // Any class that none of the tests above match is handed to
                                 // extramail.
-                                extramail(ref service, item.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
+                                extramail(ref service, change.Item, ref itemproperty, destination_folder, parentfolderdisplay, ref error);
                             }
 
                         }
@@ -212,9 +204,9 @@ namespace office365lib
                     syncState = icc.SyncState;
                     try
                     {
-                        // userlimit is a running total of changes seen, used only for the trace.
-                        userlimit = userlimit + icc.Count;
-                        Write_trace("Folder offset movement " + userlimit.ToString());
+                        // changecount is a running total of changes seen, used only for the trace.
+                        changecount = changecount + icc.Count;
+                        Write_trace("Folder offset movement " + changecount.ToString());
 
                     }
                     catch (System.Exception ex)
@@ -225,20 +217,19 @@ namespace office365lib
                 }
                 Write_trace("items backedup " + itemnumber.ToString());
                 Write_trace("Completed backup of folder " + parentfolderdisplay);
-                strdestination = parentfolderdisplay;
+                strfolder = parentfolderdisplay;
                 try
                 {
-                    strdestination = strdestination.Replace('/', '\b');
+                    strfolder = strfolder.Replace('/', '\b');
                 }
                 catch (System.Exception) { }
 
-                n = destination_folder.LastIndexOf('\\');
                 // syncState stays null only if no batch succeeded and no state was stored. In that
                 // case nothing is written, and the next run syncs this folder from the start
                 // again.
                 if (syncState != null)
                 {
-                    WritePrivateProfileString("Sync", strdestination, syncState, inipath);
+                    WritePrivateProfileString("Sync", strfolder, syncState, inipath);
                 }
                 else
                 {
@@ -260,10 +251,10 @@ namespace office365lib
                             childfolderdisplay = childfolderdisplay + "/";
                         }
                         childfolderdisplay = childfolderdisplay + childFolder.DisplayName;
-                        string folerclas = "";
+                        string folderclass = "";
                         try
                         {
-                            folerclas = childFolder.FolderClass.ToString();
+                            folderclass = childFolder.FolderClass.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -271,15 +262,15 @@ namespace office365lib
                         }
                         // A class that is missing, fails to load or is at most one character long
                         // is recorded as "IPF.Note".
-                        if (folerclas.Length <= 1)
+                        if (folderclass.Length <= 1)
                         {
-                            folerclas = "IPF.Note";
+                            folderclass = "IPF.Note";
                         }
                         try
                         {
                             // The folder entry is written to the destination before the recursive
                             // call; a failure there is ignored and the export still runs.
-                            write_todestination(destination_folder, childfolderdisplay, folerclas);
+                            write_todestination(destination_folder, childfolderdisplay, folderclass);
                         }
                         catch (System.Exception) { }
 
@@ -364,15 +355,12 @@ namespace office365lib
                       // is printed, traced and counted.
                       if(responses.OverallResult == ServiceResult.Success || responses.OverallResult == ServiceResult.Warning)
                      {                    
-                        var mailItems = new System.Collections.ObjectModel.Collection<EmailMessage>();
                         foreach (GetItemResponse response in responses)
                         {
                             try
                             {
-                                Item item;
-                                item = response.Item;
-                                string itemclass;
-                                itemclass = item.ItemClass;
+                                Item item = response.Item;
+                                string itemclass = item.ItemClass;
                                 // As in recursiveExportFolders, dispatch goes by lower-case
                                 // substring of the class, and the first matching branch wins. Here
                                 // "ipm.note" is sent to Exportindividualnotes, and a failure
@@ -417,18 +405,16 @@ namespace office365lib
                                         // Unmatched classes are cast to EmailMessage and written
                                         // as ".eml". An item that is not an EmailMessage throws
                                         // here and is written by the catch below instead.
-                                        EmailMessage x = (EmailMessage)item;
+                                        EmailMessage message = (EmailMessage)item;
                                         // A null subject is replaced with "No Subject" so that
                                         // writemailbytearray always receives a name.
-                                        if (x.Subject == null)
+                                        if (message.Subject == null)
                                         {
-                                            string sub = "No Subject";
-                                            writemailbytearray(x.MimeContent.Content, sub, ".eml", destination, parentfolder, "",response.Item.Id.UniqueId);
+                                            writemailbytearray(message.MimeContent.Content, "No Subject", ".eml", destination, parentfolder, "",response.Item.Id.UniqueId);
                                         }
                                         else
                                         {
-                                            string sub = x.Subject;
-                                            writemailbytearray(x.MimeContent.Content, sub, ".eml", destination, parentfolder, "", response.Item.Id.UniqueId);
+                                            writemailbytearray(message.MimeContent.Content, message.Subject, ".eml", destination, parentfolder, "", response.Item.Id.UniqueId);
                                         }
                                     }
                                     catch (Exception ex)
@@ -493,10 +479,10 @@ namespace office365lib
                         {
                             parentfolder = parentfolder + "/";
                         }
-                        string folerclas = "";
+                        string folderclass = "";
                         try
                         {
-                            folerclas = childFolder.FolderClass.ToString();
+                            folderclass = childFolder.FolderClass.ToString();
                         }
                         catch (Exception ex)
                         {
@@ -504,14 +490,14 @@ namespace office365lib
                         }
                         // Same default as in recursiveExportFolders: a missing or one-character
                         // class becomes "IPF.Note".
-                        if (folerclas.Length <= 1)
+                        if (folderclass.Length <= 1)
                         {
-                            folerclas = "IPF.Note";
+                            folderclass = "IPF.Note";
                         }
-                        string destinationfolder = parentfolder + childFolder.DisplayName;
-                        write_todestination(destination, destinationfolder, folerclas);
-                        Write_trace("Entered backup mails for folder" + destinationfolder);
-                        recursiveExportMIMEContact(ref service, childFolder, destination, destinationfolder, ref error);
+                        string childfolderdisplay = parentfolder + childFolder.DisplayName;
+                        write_todestination(destination, childfolderdisplay, folderclass);
+                        Write_trace("Entered backup mails for folder" + childfolderdisplay);
+                        recursiveExportMIMEContact(ref service, childFolder, destination, childfolderdisplay, ref error);
                     }
                     catch (Exception ex)
                     {
@@ -540,7 +526,6 @@ namespace office365lib
             try
             {
 
-                FolderId folderid = folder.Id;
                 string error = "";
                 write_todestination(destination_folder, folder.DisplayName, folder.FolderClass);
                 ExportMAILFolders(ref objservice, ref folder, destination_folder, ref error);
@@ -567,9 +552,9 @@ namespace office365lib
                 // Count is read only if the ini exists; otherwise count stays empty.
                 if (System.IO.File.Exists(inipath))
                 {
-                    StringBuilder syncstatebuilder = new StringBuilder(2550);
-                    GetPrivateProfileString("Backup", "Count", "", syncstatebuilder, 2550, inipath);
-                    count = syncstatebuilder.ToString();
+                    StringBuilder inibuilder = new StringBuilder(2550);
+                    GetPrivateProfileString("Backup", "Count", "", inibuilder, 2550, inipath);
+                    count = inibuilder.ToString();
                 }
                 Write_trace("inipath in checkforstatus" + inipath);
                 Write_trace("inipath in checkforstatus dstzip" + dstzip);
@@ -604,7 +589,7 @@ namespace office365lib
                     else
                     {
                         string zip_temp = dstzip.Substring(0, dstzip.Length - 4);
-                        zip_temp = zip_temp + "_inc_" + count.ToString();
+                        zip_temp = zip_temp + "_inc_" + count;
                         zip_temp += ".ofl";
                         zipfile = zip_temp;
                         status = "INC_BACKUP";
@@ -654,21 +639,21 @@ namespace office365lib
                 {
                     lincmeta = lincmeta.Substring(n);
                 }
-                string dest = linczip + "\b" + lincmeta;
-                StringBuilder syncstatebuilder = new StringBuilder(2550);
-                GetPrivateProfileString("Backup", "Linc", "", syncstatebuilder, 2550, destination + "\\backup.ini");
-                string count = syncstatebuilder.ToString();
+                string lincentry = linczip + "\b" + lincmeta;
+                StringBuilder inibuilder = new StringBuilder(2550);
+                GetPrivateProfileString("Backup", "Linc", "", inibuilder, 2550, destination + "\\backup.ini");
+                string linclist = inibuilder.ToString();
                 // An existing list gets the new entry appended after '#'; an empty list starts
                 // with it.
-                if (count.Length > 0)
+                if (linclist.Length > 0)
                 {
-                    count = count + "#" + dest;
+                    linclist = linclist + "#" + lincentry;
                 }
                 else
                 {
-                    count = dest;
+                    linclist = lincentry;
                 }
-                WritePrivateProfileString("Backup", "Linc", count, destination + "\\backup.ini");
+                WritePrivateProfileString("Backup", "Linc", linclist, destination + "\\backup.ini");
             }
             catch (System.Exception ex)
             { }
@@ -738,12 +723,12 @@ namespace office365lib
             {
 
                 BinaryFormatter formatter = new BinaryFormatter();
-                StringBuilder syncstatebuilder = new StringBuilder(2550);
-                GetPrivateProfileString("Backup", "Count", "", syncstatebuilder, 2550, destination + "\\backup.ini");
-                string count = syncstatebuilder.ToString();
+                StringBuilder inibuilder = new StringBuilder(2550);
+                GetPrivateProfileString("Backup", "Count", "", inibuilder, 2550, destination + "\\backup.ini");
+                string count = inibuilder.ToString();
                 // CreateNew throws if the metadata file already exists, and the outer catch then
                 // skips the whole method.
-                System.IO.FileStream fs = new System.IO.FileStream(destination + "\\Metadata_inc_" + count.ToString() + ".dat",
+                System.IO.FileStream fs = new System.IO.FileStream(destination + "\\Metadata_inc_" + count + ".dat",
                                                                 System.IO.FileMode.CreateNew,
                                                                 System.IO.FileAccess.ReadWrite);
                 if (fs != null)
@@ -791,14 +776,14 @@ namespace office365lib
                         }
                         try
                         {
-                            Write_trace("Adding zipfile to linc " + destination + "\\Metadata_inc_" + count.ToString() + ".dat");
-                            zipfile_inc.AddItem(destination + "\\Metadata_inc_" + count.ToString() + ".dat", "");
-                            filelist.Add(destination + "\\Metadata_inc_" + count.ToString() + ".dat");
+                            Write_trace("Adding zipfile to linc " + destination + "\\Metadata_inc_" + count + ".dat");
+                            zipfile_inc.AddItem(destination + "\\Metadata_inc_" + count + ".dat", "");
+                            filelist.Add(destination + "\\Metadata_inc_" + count + ".dat");
                         }
                         catch (System.Exception ex)
                         {
 
-                            zipfile_inc.UpdateItem(destination + "\\Metadata_inc_" + count.ToString() + ".dat", "");
+                            zipfile_inc.UpdateItem(destination + "\\Metadata_inc_" + count + ".dat", "");
                         }
                         try
                         {
@@ -825,7 +810,7 @@ namespace office365lib
                 }
                 // The pair is recorded even when the archive name holds no "_inc_" and no zip was
                 // written.
-                write_inilinc(destination, destination_temp, destination + "\\Metadata_inc_" + count.ToString() + ".dat");
+                write_inilinc(destination, destination_temp, destination + "\\Metadata_inc_" + count + ".dat");
 
 
             }
@@ -887,25 +872,23 @@ namespace office365lib
                 // The walk starts at the message folder root of the named mailbox, and only its
                 // direct children are visited here.
                 gpInbox = new FolderId(WellKnownFolderName.MsgFolderRoot, gpmailbox);//FolderId
-                Folder findFolderresults = Folder.Bind(service, gpInbox);
-                Console.WriteLine("The " + findFolderresults.DisplayName + " has " + findFolderresults.ChildFolderCount + " child folders.");
-                findFolderresults.Load();
+                Folder rootfolder = Folder.Bind(service, gpInbox);
+                Console.WriteLine("The " + rootfolder.DisplayName + " has " + rootfolder.ChildFolderCount + " child folders.");
+                rootfolder.Load();
                 Write_trace("started Backup of Mails for Mailbox" + username);
-                foreach (Folder foldername in findFolderresults.FindFolders(new FolderView(int.MaxValue)))
+                foreach (Folder topfolder in rootfolder.FindFolders(new FolderView(int.MaxValue)))
                 {
-                    Folder folder = foldername;
-                    FolderId folderid = foldername.Id;
+                    Folder folder = topfolder;
                     // Once the shared error count reaches nCount, the remaining folders are
                     // skipped.
                     if (nErrorcount >= nCount)
                     {
                         break;
                     }
-                    if (foldername.DisplayName == "Journal")
+                    if (topfolder.DisplayName == "Journal")
                     {
                         continue;
                     }
-                    string folderdisplay = foldername.DisplayName;
                     // Every folder is written into the archive chosen by checkforstatus.
                     // destination keeps that name for the metadata step below.
                     if (destination_temp.Length > 0)
@@ -913,7 +896,7 @@ namespace office365lib
                         destination = destination_temp;
                     }
 
-                    Write_trace("Entered backup mails for folder" + foldername.DisplayName);
+                    Write_trace("Entered backup mails for folder" + topfolder.DisplayName);
                     backupEWSmails(ref service, ref folder, destination);
 
                 }
@@ -922,16 +905,15 @@ namespace office365lib
                 if (Guid_hash.Count > 0)
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
-                    string test = destination;
-                    int m = test.LastIndexOf("\\");
+                    int m = destination.LastIndexOf("\\");
                     if (m > 0)
                     {
                         try
                         {
-                            string root = test.Substring(0, m);
-                            StringBuilder syncstatebuilder = new StringBuilder(2550);
-                            GetPrivateProfileString("Backup", "Count", "", syncstatebuilder, 2550, root + "\\backup.ini");
-                            string count = syncstatebuilder.ToString();
+                            string root = destination.Substring(0, m);
+                            StringBuilder inibuilder = new StringBuilder(2550);
+                            GetPrivateProfileString("Backup", "Count", "", inibuilder, 2550, root + "\\backup.ini");
+                            string count = inibuilder.ToString();
                             // An empty Count starts the counter at "1". Otherwise the incremental
                             // .linc is built with the current count, and the count is raised by
                             // one. For example, Count 3 produces Metadata_inc_3.dat and leaves
@@ -1008,7 +990,6 @@ namespace office365lib
                 try
                 {
                     newFolder.Save(parentFolderId);
-                    FolderId newfolderiddet = newFolder.Id;
                     return (newFolder);
                 }
                 catch (System.Exception ex)
@@ -1041,7 +1022,6 @@ namespace office365lib
             try
             {
                 newFolder.Save(WellKnownFolderName.MsgFolderRoot);
-                FolderId newfolderiddet = newFolder.Id;
                 return (newFolder);
             }
             catch (System.Exception ex)
@@ -1090,15 +1070,15 @@ namespace office365lib
         {
             try
             {
-                Folder temp = null;
+                Folder cached = null;
                 try
                 {
                     // A failed lookup is treated like a miss.
-                    temp = (Folder)folderhash[folderpath];
+                    cached = (Folder)folderhash[folderpath];
                 }
                 catch (System.Exception ex)
                 { }
-                if (temp == null)
+                if (cached == null)
                 {
                     // If Add throws, for example because the key is already present, the outer
                     // catch swallows it after folder has been set.
@@ -1107,7 +1087,7 @@ namespace office365lib
                 }
                 else
                 {
-                    folder = temp;
+                    folder = cached;
                 }
             }
             catch (System.Exception ex)
