@@ -20,7 +20,6 @@ using Ionic.Zip;
         {
             public  static void Exportindividualcontact(ref ExchangeService service, Microsoft.Exchange.WebServices.Data.Item item, ref PropertySet props, string destination, string displayname, ref string error)
             {
-                PropertySet propertySet = new PropertySet(new PropertyDefinitionBase[] { ItemSchema.MimeContent });
 
                 try
                 {
@@ -32,28 +31,27 @@ using Ionic.Zip;
                         string school = "";
                         string location = "";
                         string hobby = "";
-                        string ytd = "";
-                        string ysd = "";
+                        string yomigivenname = "";
+                        string yomisurname = "";
                         ExtendedPropertyDefinition edtPhobby = new ExtendedPropertyDefinition(0x3A43, MapiPropertyType.String);
 
                         ExtendedPropertyDefinition edtPschool = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Address, 0x80E9, MapiPropertyType.String);
                         ExtendedPropertyDefinition edtPlocation = new ExtendedPropertyDefinition(DefaultExtendedPropertySet.Appointment, 0x8208, MapiPropertyType.String);
-                        PropertySet propertySet1 = new PropertySet(BasePropertySet.FirstClassProperties);
+                        PropertySet extendedprops = new PropertySet(BasePropertySet.FirstClassProperties);
 
 
-                            propertySet1.Add(edtPhobby);
-                            propertySet1.Add(edtPschool);
-                            propertySet1.Add(edtPlocation);
+                            extendedprops.Add(edtPhobby);
+                            extendedprops.Add(edtPschool);
+                            extendedprops.Add(edtPlocation);
 
                         
-                        PropertySet prps = propertySet1;
 
-                        Contact detailedcontact = Contact.Bind(service, item.Id, prps);
+                        Contact detailedcontact = Contact.Bind(service, item.Id, extendedprops);
                         strExtendedBody = "<root><yomigivenname>";
                         try
                         {
-                            ytd = detailedcontact.CompleteName.YomiGivenName;
-                            strExtendedBody += System.Security.SecurityElement.Escape(ytd) + "</yomigivenname>";
+                            yomigivenname = detailedcontact.CompleteName.YomiGivenName;
+                            strExtendedBody += System.Security.SecurityElement.Escape(yomigivenname) + "</yomigivenname>";
                         }
                         catch (Exception ex)
                         {
@@ -64,8 +62,8 @@ using Ionic.Zip;
                         try
                         {
                             strExtendedBody += "<yomisurname>";
-                            ysd = detailedcontact.CompleteName.YomiSurname;
-                            strExtendedBody += System.Security.SecurityElement.Escape(ysd) + "</yomisurname>";
+                            yomisurname = detailedcontact.CompleteName.YomiSurname;
+                            strExtendedBody += System.Security.SecurityElement.Escape(yomisurname) + "</yomisurname>";
                         }
                         catch (Exception ex)
                         {
@@ -185,7 +183,7 @@ using Ionic.Zip;
             public static string GetAttachmentsFromEmail(ExchangeService service, ItemId itemId, string folderpath)
             {
 
-                string eaa = "";
+                string attachmententries = "";
                 try
                 {
                     PropertySet properties = new PropertySet(ItemSchema.Attachments);
@@ -201,25 +199,25 @@ using Ionic.Zip;
                             fileAttachment.Load();
 
 
-                            string datetempo = "";
+                            string timestamp = "";
                             try
                             {
-                                datetempo = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + attachmentnumber++.ToString();
+                                timestamp = (DateTime.Now - DateTime.MinValue).TotalMilliseconds.ToString() + attachmentnumber++.ToString();
                             }
                             catch (Exception exc)
                             { }
 
-                            byte[] str = fileAttachment.Content;
-                            if (str != null)
+                            byte[] content = fileAttachment.Content;
+                            if (content != null)
                             {
                                 if (!folderpath.EndsWith("/"))
                                 {
                                     folderpath += "/";
                                 }
-                                string entryname = "Cal-" + datetempo + "-" + AttachmentEntryName(fileAttachment.Name);
-                                if(addcalendarattachment(folderpath, entryname, str))
+                                string entryname = "Cal-" + timestamp + "-" + AttachmentEntryName(fileAttachment.Name);
+                                if(addcalendarattachment(folderpath, entryname, content))
                                 {
-                                    eaa = eaa + ";" + folderpath + entryname;
+                                    attachmententries = attachmententries + ";" + folderpath + entryname;
                                 }
                             }
                             Console.WriteLine("File attachment name: " + fileAttachment.Name);
@@ -231,7 +229,7 @@ using Ionic.Zip;
                     Write_trace("Error in GetAttachmentsFromEmail " + exc.ToString());
                     nErrorcount++;
                 }
-                return eaa;
+                return attachmententries;
             }
             public  static void Exportindividualappointment(ref ExchangeService service, Microsoft.Exchange.WebServices.Data.Item item, ref PropertySet props, string destination, string displayname, ref string error)
             {
@@ -244,18 +242,18 @@ using Ionic.Zip;
                     props = new PropertySet(BasePropertySet.FirstClassProperties);
 
                     Appointment myapointment = Appointment.Bind(service, item.Id, props);
-                    int ici = myapointment.RequiredAttendees.Count;
+                    int attendeecount = myapointment.RequiredAttendees.Count;
                     string required = "";
                     string optional = "";
                     string strExtendedBody = "";
-                    for (int i = 0; i < ici; i++)
+                    for (int i = 0; i < attendeecount; i++)
                     {
                         string addr = myapointment.RequiredAttendees[i].Address;
                         required = required + ";" + addr;
                     }
                     strExtendedBody = "Required ="+required+Environment.NewLine;
-                    ici = myapointment.OptionalAttendees.Count;
-                    for (int i = 0; i < ici; i++)
+                    attendeecount = myapointment.OptionalAttendees.Count;
+                    for (int i = 0; i < attendeecount; i++)
                     {
                         string addr = myapointment.OptionalAttendees[i].Address;
                   
@@ -271,10 +269,10 @@ using Ionic.Zip;
                         myapointment = Appointment.Bind(service, item.Id, props);
                         if (myapointment.HasAttachments)
                         {
-                            string eaa = GetAttachmentsFromEmail(service, item.Id, displayname);
-                            if (eaa.Length > 1)
+                            string attachmententries = GetAttachmentsFromEmail(service, item.Id, displayname);
+                            if (attachmententries.Length > 1)
                             {
-                                strExtendedBody = strExtendedBody + "Attachment =" + eaa + Environment.NewLine;
+                                strExtendedBody = strExtendedBody + "Attachment =" + attachmententries + Environment.NewLine;
                             }
                         }
                     }
@@ -347,30 +345,30 @@ using Ionic.Zip;
 
                 try
                 {
-                    string optediting = "";
+                    string mailformat = "";
                     if (itemclass.ToLower() == "ipm.schedule.meeting.request")
                     {
-                        optediting = ".request.meeting";
+                        mailformat = ".request.meeting";
                     }
                     else if (itemclass.ToLower() == "ipm.schedule.meeting.canceled")
                     {
-                        optediting = ".canceled.meeting";
+                        mailformat = ".canceled.meeting";
                     }
                     else if (itemclass.ToLower() == "ipm.schedule.meeting.resp.pos")
                     {
-                        optediting = ".pos.meeting";
+                        mailformat = ".pos.meeting";
                     }
                     else if (itemclass.ToLower() == "ipm.schedule.meeting.resp.neg")
                     {
-                        optediting = ".neg.meeting";
+                        mailformat = ".neg.meeting";
                     }
                     else if (itemclass.ToLower() == "ipm.schedule.meeting.resp.tent")
                     {
-                        optediting = ".tent.meeting";
+                        mailformat = ".tent.meeting";
                     }
                     else
                     {
-                        optediting = ".request.meeting";
+                        mailformat = ".request.meeting";
 
                     }
                     props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Id, ItemSchema.Subject);
@@ -382,11 +380,11 @@ using Ionic.Zip;
                         if (item.Subject == null)
                         {
 
-                            writemailbytearray(absoluteDetails.MimeContent.Content, "No Subject", optediting, destination, displayname, "", item.Id.UniqueId);
+                            writemailbytearray(absoluteDetails.MimeContent.Content, "No Subject", mailformat, destination, displayname, "", item.Id.UniqueId);
                         }
                         else
                         {
-                            writemailbytearray(absoluteDetails.MimeContent.Content, item.Subject, optediting, destination, displayname, "", item.Id.UniqueId);
+                            writemailbytearray(absoluteDetails.MimeContent.Content, item.Subject, mailformat, destination, displayname, "", item.Id.UniqueId);
                         }
                     }
                     catch (Exception ex)
@@ -405,7 +403,7 @@ using Ionic.Zip;
                     error = ex.Message;
                     nErrorcount++;
                     errornumber++;
-                    Write_trace("Error " + ex.ToString()); ;
+                    Write_trace("Error " + ex.ToString());
 
                 }
 
@@ -418,22 +416,22 @@ using Ionic.Zip;
 
                 try
                 {
-                    string optediting = "";
+                    string mailformat = "";
                     if (itemclass.ToLower() == "ipm.taskrequest.accept")
                     {
-                        optediting = ".accept.taskrequest";
+                        mailformat = ".accept.taskrequest";
                     }
                     else if (itemclass.ToLower() == "ipm.taskrequest.decline")
                     {
-                        optediting = ".decline.taskrequest";
+                        mailformat = ".decline.taskrequest";
                     }
                     else if (itemclass.ToLower() == "ipm.taskrequest")
                     {
-                        optediting = ".taskrequest";
+                        mailformat = ".taskrequest";
                     }
                     else if (itemclass.ToLower() == "ipm.taskrequest.update")
                     {
-                        optediting = ".update.taskrequest";
+                        mailformat = ".update.taskrequest";
                     }
 
                     props = new PropertySet(ItemSchema.MimeContent, ItemSchema.Id, ItemSchema.Subject);
@@ -441,9 +439,9 @@ using Ionic.Zip;
                     {
                         EmailMessage absoluteDetails = EmailMessage.Bind(service, item.Id, props);
                         if (item.Subject == null)
-                            writemailbytearray(absoluteDetails.MimeContent.Content, "No Subject", optediting, destination, displayname, "", item.Id.UniqueId);
+                            writemailbytearray(absoluteDetails.MimeContent.Content, "No Subject", mailformat, destination, displayname, "", item.Id.UniqueId);
                         else
-                            writemailbytearray(absoluteDetails.MimeContent.Content, item.Subject, optediting, destination, displayname, "", item.Id.UniqueId);
+                            writemailbytearray(absoluteDetails.MimeContent.Content, item.Subject, mailformat, destination, displayname, "", item.Id.UniqueId);
                     }
                     catch (Exception ex)
                     {
@@ -510,25 +508,23 @@ using Ionic.Zip;
 
                 try
                 {
-                    Guid guid8214 = new Guid("0006200E-0000-0000-C000-000000000046");
+                    Guid PSETID_Note = new Guid("0006200E-0000-0000-C000-000000000046");
                     props = new PropertySet(BasePropertySet.FirstClassProperties, ItemSchema.MimeContent, ItemSchema.Id);
 
-                    Guid msgstring = Guid.NewGuid();
 
-                    ExtendedPropertyDefinition edtPTop = new ExtendedPropertyDefinition(guid8214, 0x8B05, MapiPropertyType.Integer);
-                    ExtendedPropertyDefinition edtPLeft = new ExtendedPropertyDefinition(guid8214, 0x8B04, MapiPropertyType.Integer);
-                    ExtendedPropertyDefinition edtPHeight = new ExtendedPropertyDefinition(guid8214, 0x8B03, MapiPropertyType.Integer);
-                    ExtendedPropertyDefinition edtPWidth = new ExtendedPropertyDefinition(guid8214, 0x8B02, MapiPropertyType.Integer);
-                    ExtendedPropertyDefinition edtPColor = new ExtendedPropertyDefinition(guid8214, 0x8B00, MapiPropertyType.Integer);
+                    ExtendedPropertyDefinition edtPTop = new ExtendedPropertyDefinition(PSETID_Note, 0x8B05, MapiPropertyType.Integer);
+                    ExtendedPropertyDefinition edtPLeft = new ExtendedPropertyDefinition(PSETID_Note, 0x8B04, MapiPropertyType.Integer);
+                    ExtendedPropertyDefinition edtPHeight = new ExtendedPropertyDefinition(PSETID_Note, 0x8B03, MapiPropertyType.Integer);
+                    ExtendedPropertyDefinition edtPWidth = new ExtendedPropertyDefinition(PSETID_Note, 0x8B02, MapiPropertyType.Integer);
+                    ExtendedPropertyDefinition edtPColor = new ExtendedPropertyDefinition(PSETID_Note, 0x8B00, MapiPropertyType.Integer);
                     PropertySet propertySet = new PropertySet(BasePropertySet.FirstClassProperties);
                     propertySet.Add(edtPTop);
                     propertySet.Add(edtPLeft);
                     propertySet.Add(edtPHeight);
                     propertySet.Add(edtPWidth);
                     propertySet.Add(edtPColor);
-                    PropertySet props3 = propertySet;
 
-                    EmailMessage absoluteDetails = EmailMessage.Bind(service, item.Id, props3);
+                    EmailMessage absoluteDetails = EmailMessage.Bind(service, item.Id, propertySet);
 
 
                     strExtendedBody = "<root><color>";
@@ -557,8 +553,8 @@ using Ionic.Zip;
                     strExtendedBody += "<width>";
                     if (absoluteDetails.TryGetProperty(edtPWidth, out objwidth))
                     {
-                        string nwidth = objwidth.ToString();
-                        strExtendedBody = strExtendedBody + nwidth + "</width>";
+                        string width = objwidth.ToString();
+                        strExtendedBody = strExtendedBody + width + "</width>";
                     }
                     else
                     {
@@ -609,7 +605,6 @@ using Ionic.Zip;
                     {
                         writemailbytearray(absoluteitem.MimeContent.Content, item.Subject, ".note", destination, displayname, strExtendedBody, item.Id.UniqueId);
                     }
-                    bool hasAttachments = absoluteitem.HasAttachments; // Indicates whether the item has attachments.
 
                 }
                 catch (Exception ex)
@@ -626,15 +621,15 @@ using Ionic.Zip;
 
             public  static string Base64Encode(string plainText)
             {
-                string basae64 = "";
+                string base64 = "";
                 try
                 {
                     var Textbytes = Encoding.UTF8.GetBytes(plainText);
-                    basae64 = Convert.ToBase64String(Textbytes);
+                    base64 = Convert.ToBase64String(Textbytes);
                 }
                 catch (Exception ex)
                 { }
-                return basae64;
+                return base64;
             }
 
 
