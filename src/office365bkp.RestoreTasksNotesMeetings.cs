@@ -91,8 +91,8 @@ namespace office365lib
 		      
 		      try{
 		       string startdate="",duedate="";
-		       string s="";
-		       string t="",r="";
+		       string subject="";
+		       string totalwork="",percentcomplete="";
 		       
 		       
 		       XmlTextReader xmlFile;
@@ -193,10 +193,10 @@ namespace office365lib
 			     if(cn.Name=="subject"){
 			       
 			       try{
-				    s=cn.FirstChild.Value.ToString();
-				    if(s.Length>0){
+				    subject=cn.FirstChild.Value.ToString();
+				    if(subject.Length>0){
 				      try{
-				       task.Subject=s;
+				       task.Subject=subject;
 				      
 				      }catch(Exception ex){
 				      }
@@ -213,11 +213,11 @@ namespace office365lib
 			     if(cn.Name=="totalwork"){
 			       
 			       try{
-				    t=cn.FirstChild.Value.ToString();
+				    totalwork=cn.FirstChild.Value.ToString();
 				    
-				    if(t.Length>0){
+				    if(totalwork.Length>0){
 				      try{
-				           task.TotalWork =Convert.ToInt32(t); 
+				           task.TotalWork =Convert.ToInt32(totalwork); 
 			     
 				      }catch(Exception ex){
 				      }
@@ -233,11 +233,11 @@ namespace office365lib
 			     if(cn.Name=="percentcomplete"){
 			       
 			       try{
-				    r=cn.FirstChild.Value.ToString();
+				    percentcomplete=cn.FirstChild.Value.ToString();
 				    
-				    if(r.Length>0){
+				    if(percentcomplete.Length>0){
 				      try{
-				      task.PercentComplete =Convert.ToDouble(r); 
+				      task.PercentComplete =Convert.ToDouble(percentcomplete); 
 				      }catch(Exception ex){
 				      }
 				    }
@@ -252,12 +252,12 @@ namespace office365lib
 			     if(cn.Name=="ReminderDueBy_minutes"){
 			       
 			       try{
-				    string rd=cn.FirstChild.Value.ToString();
+				    string reminderminutes=cn.FirstChild.Value.ToString();
 				    
-				    if(rd.Length>0){
+				    if(reminderminutes.Length>0){
 				      try{
 				      
-					  task.ReminderMinutesBeforeStart=Convert.ToInt32(rd); 
+					  task.ReminderMinutesBeforeStart=Convert.ToInt32(reminderminutes); 
 					 
 				      }catch(Exception ex){
 				      }
@@ -274,7 +274,7 @@ namespace office365lib
 			     if(cn.Name=="owner"){
 			       
 			       try{
-				    string ow=cn.FirstChild.Value.ToString();
+				    string owner=cn.FirstChild.Value.ToString();
 			       
 			       }
 			       catch(Exception ex){
@@ -309,27 +309,27 @@ namespace office365lib
 			     if(cn.Name=="Status"){
 			       
 			       try{
-				    string to=cn.FirstChild.Value.ToString();
-				     if(to.ToLower()=="inprogress" ){
+				    string status=cn.FirstChild.Value.ToString();
+				     if(status.ToLower()=="inprogress" ){
 				         task.Status=TaskStatus.InProgress;
 				      }
 				     
-				       if(to.ToLower()=="deferred" ){
+				       if(status.ToLower()=="deferred" ){
 				         task.Status=TaskStatus.Deferred;
 				      }
 				    
 				       
-				        if(to.ToLower()=="notstarted" ){
+				        if(status.ToLower()=="notstarted" ){
 				         task.Status=TaskStatus.NotStarted;
 				      }
 				    
 				       
 				       
-				        if(to.ToLower()=="waitingonothers" ){
+				        if(status.ToLower()=="waitingonothers" ){
 				         task.Status=TaskStatus.WaitingOnOthers;
 				      }
 				       
-				        if(to.ToLower()=="completed" ){
+				        if(status.ToLower()=="completed" ){
 				         task.Status=TaskStatus.Completed;
 				      }
 				   
@@ -346,11 +346,11 @@ namespace office365lib
 			      if(cn.Name=="actualwork"){
 			       
 			       try{
-				    string aty=cn.FirstChild.Value.ToString();
+				    string actualwork=cn.FirstChild.Value.ToString();
 				    
-				    if(aty!=null){
+				    if(actualwork!=null){
 				      try{
-				       task.ActualWork =Convert.ToInt32(aty);
+				       task.ActualWork =Convert.ToInt32(actualwork);
 				      }catch(Exception ex){
 				      }
 				    }
@@ -366,24 +366,24 @@ namespace office365lib
 			   
 			     if(cn.Name=="Listcomp"){
 			      try{
-				    string comp=cn.FirstChild.Value.ToString();
-				    if(comp.Length>0){
-				       string[] lcomp;
+				    string companies=cn.FirstChild.Value.ToString();
+				    if(companies.Length>0){
+				       string[] companylist;
 				   
-				      lcomp= Regex.Split(comp, ";"); 
+				      companylist= Regex.Split(companies, ";"); 
 				      
-				      if(lcomp.Length>0){
+				      if(companylist.Length>0){
 				      
-					for(int i=0;i<lcomp.Length;i++){
-					  if(lcomp[i]!=""){
-					    task.Companies.Add(lcomp[i]);
+					for(int i=0;i<companylist.Length;i++){
+					  if(companylist[i]!=""){
+					    task.Companies.Add(companylist[i]);
 					  }
 					}
 				      }
 				    }
 			       
 			       
-			     }catch(Exception sdf){
+			     }catch(Exception ex){
 			     }
 			     
 			    }
@@ -393,11 +393,11 @@ namespace office365lib
 
                                 try
                                 {
-                                    string mil = cn.FirstChild.Value.ToString();
-                                    if (mil.Length > 0)
+                                    string mileage = cn.FirstChild.Value.ToString();
+                                    if (mileage.Length > 0)
                                     {
-                                        Write_trace("Setting millage" + mil);
-                                        task.Mileage = mil;
+                                        Write_trace("Setting millage" + mileage);
+                                        task.Mileage = mileage;
                                     }
                                 }
                                 catch (Exception ex)
@@ -408,11 +408,11 @@ namespace office365lib
                             
                             if(cn.Name=="ReminderDueBy"){
                                 try{
-                                    string rdd=cn.FirstChild.Value.ToString();
-				    if(rdd.Length>0){
+                                    string reminderdueby=cn.FirstChild.Value.ToString();
+				    if(reminderdueby.Length>0){
 				      try{
 				      
-				     task.ReminderDueBy = Convert.ToDateTime(rdd);
+				     task.ReminderDueBy = Convert.ToDateTime(reminderdueby);
 					 
 				      }catch(Exception ex){
 				      }
@@ -424,9 +424,9 @@ namespace office365lib
 			    
 			     if(cn.Name=="IsReminderSet"){
                                try{
-                                  string iss=cn.FirstChild.Value.ToString();
-				    if(iss.Length>0){
-				      if(iss.ToLower()=="false"){
+                                  string isreminderset=cn.FirstChild.Value.ToString();
+				    if(isreminderset.Length>0){
+				      if(isreminderset.ToLower()=="false"){
 				       task.IsReminderSet = false;
 				      }else{
 				       task.IsReminderSet = true;
@@ -456,18 +456,18 @@ namespace office365lib
 			     if(cn.Name=="importance"){
 			      
 			        try{
-				    string i=cn.FirstChild.Value.ToString();
-				    if(i.Length>0){
+				    string importance=cn.FirstChild.Value.ToString();
+				    if(importance.Length>0){
 				     
-				    if(i=="Normal" ){
+				    if(importance=="Normal" ){
 				      task.Importance =Importance.Normal;
 				    }
 				    
-				    if(i=="Low" ){
+				    if(importance=="Low" ){
 				      task.Importance =Importance.Low;
 				    }
 				    
-				    if(i=="High" ){
+				    if(importance=="High" ){
 				      task.Importance =Importance.High;
 				    }
 
@@ -537,41 +537,39 @@ namespace office365lib
         #endregion
 
 
-    private static void uuploadtaskattachment(ref Microsoft.Exchange.WebServices.Data.Task task,string filepath){
+    private static void uploadtaskattachment(ref Microsoft.Exchange.WebServices.Data.Task task,string filepath){
         try{
 
-            Write_trace("Entered uuploadtaskattachment");
+            Write_trace("Entered uploadtaskattachment");
 
-            string path = filepath;
-            string oup_path_name = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            oup_path_name = oup_path_name + "\\tmp";
-            System.IO.Directory.CreateDirectory(oup_path_name);
+            string tmpfolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            tmpfolder = tmpfolder + "\\tmp";
+            System.IO.Directory.CreateDirectory(tmpfolder);
 
             glib.Email.MimeReader reader = new glib.Email.MimeReader();
-            glib.Email.RxMailMessage msg = reader.GetEmail(path);
+            glib.Email.RxMailMessage msg = reader.GetEmail(filepath);
 
 
-            System.Net.Mail.AttachmentCollection attach = msg.Attachments;
 
 
             int cnt=0;
 
 
-            foreach (System.Net.Mail.Attachment attachment in attach)
+            foreach (System.Net.Mail.Attachment attachment in msg.Attachments)
             {
                 try
                 {
 
                     byte[] arr = ReadFully(msg.Attachments[cnt].ContentStream);
                     // each attachment gets a file of its own, read when the task is saved
-                    string attachmentfile = oup_path_name + "\\" + cnt + "-" + Path.GetFileName(attachment.Name);
+                    string attachmentfile = tmpfolder + "\\" + cnt + "-" + Path.GetFileName(attachment.Name);
                     using (BinaryWriter sw = new BinaryWriter(System.IO.File.Open(attachmentfile, FileMode.Create)))
                     {
                         sw.Write(arr);
                         sw.Close();
 
                     }
-                    ((Item)task).Attachments.AddFileAttachment(Path.GetFileName(attachment.Name), attachmentfile);
+                    task.Attachments.AddFileAttachment(Path.GetFileName(attachment.Name), attachmentfile);
                 }
                 catch (Exception atte)
                 {
@@ -601,40 +599,39 @@ namespace office365lib
 		 try{
 		     
                    Write_trace("Entered into uploaditemtask");
-		   string filepath=path;
 		  
-		   Task emailMessage=null;
+		   Task task=null;
 		   string s_id=(string )Guid_restore[zipfilename];
 
 		   bool found=false;
 
 		   if(s_id!=null){
 		      try{
-		    	   emailMessage=Microsoft.Exchange.WebServices.Data.Task.Bind(service,new ItemId(s_id));
+		    	   task=Microsoft.Exchange.WebServices.Data.Task.Bind(service,new ItemId(s_id));
 			   found=true;
 		      }catch(Exception ex){
 			 }		  
 		   }else{
-		      emailMessage=new Microsoft.Exchange.WebServices.Data.Task(service);
+		      task=new Microsoft.Exchange.WebServices.Data.Task(service);
 		      found=true;
 		   }
 
 		   if(found==false){
-		      emailMessage=new Microsoft.Exchange.WebServices.Data.Task(service);
+		      task=new Microsoft.Exchange.WebServices.Data.Task(service);
 		   }
                    
-                   uuploadtaskattachment(ref emailMessage,filepath);
+                   uploadtaskattachment(ref task,path);
                    
                   if(taskprop.Length>0){  
-                     create_task(ref emailMessage,taskprop);
+                     create_task(ref task,taskprop);
                    }
                     
 		   if(found==false){
 		         if(deleteditems==true){
 		             try{
 		             
-		              emailMessage.Save(WellKnownFolderName.Tasks);
-		              emailMessage.Delete(DeleteMode.MoveToDeletedItems);
+		              task.Save(WellKnownFolderName.Tasks);
+		              task.Delete(DeleteMode.MoveToDeletedItems);
 		             }catch(Exception exception){
 		               Write_trace("Deleted items task creation Error"+exception.ToString());
 		             }
@@ -646,15 +643,15 @@ namespace office365lib
 		   }
 		   
 		   try{
-		     emailMessage.Save(folder);
+		     task.Save(folder);
 		   }catch(Exception fg){
 		      try{
-		          emailMessage.Update(ConflictResolutionMode.AutoResolve);
+		          task.Update(ConflictResolutionMode.AutoResolve);
 			}catch(Exception fgd){
 			Write_trace("Error in uploaditemtask "+fg.ToString());
 			}
 		   }
-		   emailMessage=null;
+		   task=null;
 		   
 		
 		   
@@ -792,27 +789,27 @@ namespace office365lib
 		       }
 		       
 		          
-                       Guid PS_InternetHeaders = new Guid("0006200E-0000-0000-C000-000000000046");
+                       Guid PSETID_Note = new Guid("0006200E-0000-0000-C000-000000000046");
 
                  
                 if (color.Length > 0)
                 {
-                    email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35584, MapiPropertyType.Integer), Convert.ToInt32(color)); 
+                    email.SetExtendedProperty(new ExtendedPropertyDefinition(PSETID_Note, 35584, MapiPropertyType.Integer), Convert.ToInt32(color)); 
                 }
              
                if(width.Length>0){
-		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35586, MapiPropertyType.Integer), Convert.ToInt32(width));
+		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PSETID_Note, 35586, MapiPropertyType.Integer), Convert.ToInt32(width));
 		 }
 		      
                if (height.Length > 0){
-		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35587, MapiPropertyType.Integer), Convert.ToInt32(height));
+		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PSETID_Note, 35587, MapiPropertyType.Integer), Convert.ToInt32(height));
 		     
 		}     
                if (left.Length > 0){
-		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35588, MapiPropertyType.Integer), Convert.ToInt32(left));
+		     email.SetExtendedProperty(new ExtendedPropertyDefinition(PSETID_Note, 35588, MapiPropertyType.Integer), Convert.ToInt32(left));
 		}   
                if (top.Length > 0){
-		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PS_InternetHeaders, 35589, MapiPropertyType.Integer), Convert.ToInt32(top));
+		      email.SetExtendedProperty(new ExtendedPropertyDefinition(PSETID_Note, 35589, MapiPropertyType.Integer), Convert.ToInt32(top));
 		}
 		    
 		    }catch(Exception ex){
@@ -828,7 +825,6 @@ namespace office365lib
                     {
 
                         Write_trace("Entered into uploaditemnote");
-                        string filepath = path;
 
                         EmailMessage emailMessage = null;
                         string s_id = (string)Guid_restore[zipfilename];
@@ -869,7 +865,7 @@ namespace office365lib
                             create_sticky(ref emailMessage, noteprop);
                         }
 
-                        using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+                        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                         {
                             byte[] buffer = new byte[fs.Length];
 
@@ -993,9 +989,8 @@ namespace office365lib
 		     
 		    Write_trace("Entered into uploaditemtaskrequest");
 		    
-		    string classmatchclass=get_itemclasstask(path);
+		    string itemclass=get_itemclasstask(path);
 		   
-		   string filepath=path;
 		  
 		   EmailMessage emailMessage=null;
 		   
@@ -1014,19 +1009,19 @@ namespace office365lib
 		      }
 		   }else{
 		   	  emailMessage=new EmailMessage(service);
-		   	 emailMessage.ItemClass=classmatchclass;
+		   	 emailMessage.ItemClass=itemclass;
 		   	 found=true;
 		   }
 		   
   		   if(found==false){
 		   	emailMessage=new EmailMessage(service);
-		   	emailMessage.ItemClass=classmatchclass;
+		   	emailMessage.ItemClass=itemclass;
 		   }
 		  
 		   if (emailMessage == null)
                             return;
 		   
-		   using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+		   using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                         {
                             byte[] buffer = new byte[fs.Length];
 
@@ -1073,9 +1068,8 @@ namespace office365lib
 		 try{
 		     
 		     Write_trace("Entered into uploaditemmeeting");
-		   string classmatchclass=get_itemclass(path);
+		   string itemclass=get_itemclass(path);
 		   
-		   string filepath=path;
 		  
 		   EmailMessage emailMessage=null;
 		   
@@ -1094,7 +1088,7 @@ namespace office365lib
 		      }catch(Exception ex){
 		      
 		     	emailMessage=new EmailMessage(service);
-		   	emailMessage.ItemClass=classmatchclass;
+		   	emailMessage.ItemClass=itemclass;
 			
 		   	 
 		   	 
@@ -1102,7 +1096,7 @@ namespace office365lib
 		      }
 		   }else{
 		   	 emailMessage=new EmailMessage(service);
-		   	 emailMessage.ItemClass=classmatchclass;
+		   	 emailMessage.ItemClass=itemclass;
 		   	 
 		   	 
 		   	 
@@ -1111,7 +1105,7 @@ namespace office365lib
 		   if (emailMessage == null)
                             return;
 		   
-		   using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+		   using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                         {
                             byte[] buffer = new byte[fs.Length];
 
