@@ -21,11 +21,9 @@ namespace office365lib
                 Write_trace("Entered into uploaditemjournal");
 
                 string s_itemClass = "IPM.Activity";
-                // assign the path
-                string s = path;
                 
                 // initialize with null
-                Microsoft.Exchange.WebServices.Data.EmailMessage e = null;
+                Microsoft.Exchange.WebServices.Data.EmailMessage obj_email = null;
 
                 string guidid = (string)Guid_restore[zipfilename];
                 bool guidIdexist = false;
@@ -37,7 +35,7 @@ namespace office365lib
                     try
                     {
                         // Get Email by Guid
-                        e = Microsoft.Exchange.WebServices.Data.EmailMessage.Bind(service, new ItemId(guidid));
+                        obj_email = Microsoft.Exchange.WebServices.Data.EmailMessage.Bind(service, new ItemId(guidid));
                         guidIdexist = true;
                     }
                     catch (Exception e_ian)
@@ -46,25 +44,25 @@ namespace office365lib
                 }
                 else
                 {
-                    e = new Microsoft.Exchange.WebServices.Data.EmailMessage(service);
-                    e.ItemClass = s_itemClass;
+                    obj_email = new Microsoft.Exchange.WebServices.Data.EmailMessage(service);
+                    obj_email.ItemClass = s_itemClass;
                 }
                 
                 // if item not exist
                 if (!guidIdexist)
                 {
                     // initialize with new Email
-                    e = new Microsoft.Exchange.WebServices.Data.EmailMessage(service);
-                    e.ItemClass = s_itemClass;
+                    obj_email = new Microsoft.Exchange.WebServices.Data.EmailMessage(service);
+                    obj_email.ItemClass = s_itemClass;
                 }
                 
                 // if the item is null we simple return
-                if (e == null)
+                if (obj_email == null)
                 {
                     return;
                 }
                 // restore the content here
-                using (System.IO.FileStream fs = new System.IO.FileStream(s, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     // we create a byte[] assign file length and read it
                     byte[] data = new byte[fs.Length];
@@ -85,24 +83,24 @@ namespace office365lib
                     }
 
                     // set as UTF-8
-                    e.MimeContent = new Microsoft.Exchange.WebServices.Data.MimeContent("UTF-8", data);
+                    obj_email.MimeContent = new Microsoft.Exchange.WebServices.Data.MimeContent("UTF-8", data);
                 }
 
                 ExtendedPropertyDefinition propDefn = new ExtendedPropertyDefinition(0xE07, MapiPropertyType.Integer);
                 // set this to 1
-                e.SetExtendedProperty(propDefn, 1);
+                obj_email.SetExtendedProperty(propDefn, 1);
 
                 try
                 {
                     // Save the Item 
-                    e.Save(folder);
+                    obj_email.Save(folder);
                 }
                 catch (Exception es)
                 {
                     // if cant save we update it
                     try
                     {
-                        e.Update(ConflictResolutionMode.AutoResolve);
+                        obj_email.Update(ConflictResolutionMode.AutoResolve);
                     }
                     catch (Exception eu)
                     {
@@ -110,7 +108,7 @@ namespace office365lib
                     }
                 }
                 
-                e = null;
+                obj_email = null;
             }
             catch (Exception ex)
             {
@@ -122,14 +120,12 @@ namespace office365lib
             try
             {
                 Write_trace("Entered into upload email");
-                // assign the path
-                string s = path;
 
                 // initialize with null
                 Microsoft.Exchange.WebServices.Data.EmailMessage obj_email = null;
 
                 string guidid = (string)Guid_restore[zipfilename];
-                string IPM_item = getextra_itemclass(s);
+                string IPM_item = getextra_itemclass(path);
                 //If yes bind the guid created in temporary connection to production connection
                 bool guidIdexist = false;
                 if (guidid != null)
@@ -170,7 +166,7 @@ namespace office365lib
                     return;
                 }
                 // restore the content here
-                using (System.IO.FileStream fs = new System.IO.FileStream(s, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     // we create a byte[] assign file length and read it
                     byte[] data = new byte[fs.Length];
@@ -233,8 +229,6 @@ namespace office365lib
             try
             {
                 Write_trace("Entered into upload email");
-                // assign the path
-                string s = path;
 
                 // initialize with null
                 Microsoft.Exchange.WebServices.Data.EmailMessage obj_email = null;
@@ -277,7 +271,7 @@ namespace office365lib
                     return;
                 }
                 // restore the content here
-                using (System.IO.FileStream fs = new System.IO.FileStream(s, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     // we create a byte[] assign file length and read it
                     byte[] data = new byte[fs.Length];
@@ -334,7 +328,7 @@ namespace office365lib
             }
         }
 
-        private static void uploaditemcontact(ref ExchangeService service, ref FolderId folder,string path,string zipfilename ="",string contactprop = "",bool delteteditems = false)
+        private static void uploaditemcontact(ref ExchangeService service, ref FolderId folder,string path,string zipfilename ="",string contactprop = "",bool deleteditems = false)
         {
             try
             {
@@ -555,7 +549,7 @@ namespace office365lib
                                 // Get Contact by Guid
                                 obj_contact = Microsoft.Exchange.WebServices.Data.Contact.Bind(service, new ItemId(guidid));
                                 guidIdexist = true;
-                                delteteditems = false;
+                                deleteditems = false;
                             }
                             catch (Exception e_ian)
                             {
@@ -710,7 +704,7 @@ namespace office365lib
                             }
                         }
 
-                        CreateContact(service, contactdetails, folder, ref obj_contact, zipfilename, contactprop, delteteditems);
+                        CreateContact(service, contactdetails, folder, ref obj_contact, zipfilename, contactprop, deleteditems);
                     }
                 }
             }
@@ -740,15 +734,15 @@ namespace office365lib
                         if (attachmentlist[count].Length > 3)
                         {
                             // get the file
-                            ZipEntry FileName = file[attachmentlist[count]];
+                            ZipEntry entry = file[attachmentlist[count]];
 
                             // if file name is present
-                            if (FileName != null)
+                            if (entry != null)
                             {
                                 // create a memory stream
                                 MemoryStream StreamForItem = new MemoryStream();
                                 // extract the file
-                                FileName.Extract(StreamForItem);
+                                entry.Extract(StreamForItem);
 
                                 int pos = attachmentlist[count].LastIndexOf('/');
                                 // if we get file seperator
@@ -1006,8 +1000,7 @@ namespace office365lib
                 FI_extension = System.IO.Path.GetExtension(destinationfile);
                 if (FI_extension == ".ics")
                 {
-                    Ionic.Zip.ZipFile zipfileobj = null;
-                    uploaditemappointment(ref obj_service, ref parentfolder_id, destinationfile, zipfileobj, zipfile, attendee_task);
+                    uploaditemappointment(ref obj_service, ref parentfolder_id, destinationfile, null, zipfile, attendee_task);
                 }
                 else if (FI_extension == ".vcf")
                 {
