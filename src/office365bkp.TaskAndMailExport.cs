@@ -762,8 +762,8 @@ namespace office365lib
                     }
                     try
                     {
-                        // One round trip binds the whole page. If it throws, responses stays null and the
-                        // page goes to the one-by-one fallback.
+                        // One round trip binds the whole page. If it throws, responses stays null and
+                        // the page goes to the one-by-one fallback.
                         responses = service.BindToItems(findResults.Select(item => item.Id), propertySet);
                     }
                     catch (System.Exception ex)
