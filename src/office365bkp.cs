@@ -262,7 +262,7 @@ namespace office365lib
                                 // The properties requested for every bound item, also passed by
                                 // ref to each exporter. ItemClass drives the dispatch below, and
                                 // MimeContent is what the .eml fallback writes out.
-                                PropertySet its = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
+                                PropertySet props = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
 
                                 ServiceResponseCollection<GetItemResponse> itemResponses = null;
                                 try
@@ -270,7 +270,7 @@ namespace office365lib
                                     // One batch request covers the whole page of ids. If the call
                                     // throws, itemResponses stays null and the page is handled by
                                     // the fallback below.
-                                    itemResponses = service.BindToItems(findResults.Select(item => item.Id), its);
+                                    itemResponses = service.BindToItems(findResults.Select(item => item.Id), props);
                                 }
                                 catch (Exception e)
                                 {
@@ -305,19 +305,19 @@ namespace office365lib
                                                 // set, destination and folder path.
                                                 if (itemclass.ToLower().Contains("ipm.note"))
                                                 {
-                                                    Exportindividualnotes(ref service, item, ref its, destination, parentfoler, ref error);
+                                                    Exportindividualnotes(ref service, item, ref props, destination, parentfoler, ref error);
                                                 }
                                                 else if (itemclass.ToLower().Contains("ipm.appointment"))
                                                 {
-                                                    Exportindividualappointment(ref service, item, ref its, destination, parentfoler, ref error);
+                                                    Exportindividualappointment(ref service, item, ref props, destination, parentfoler, ref error);
                                                 }
                                                 else if (itemclass.ToLower().Contains("ipm.contact"))
                                                 {
-                                                    Exportindividualcontact(ref service, item, ref its, destination, parentfoler, ref error);
+                                                    Exportindividualcontact(ref service, item, ref props, destination, parentfoler, ref error);
                                                 }
                                                 else if (itemclass.ToLower().Contains("ipm.task"))
                                                 {
-                                                    Exportindividualtask(ref service, item, ref its, destination, parentfoler, ref error);
+                                                    Exportindividualtask(ref service, item, ref props, destination, parentfoler, ref error);
                                                 }
                                                 else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                                 {
@@ -329,7 +329,7 @@ namespace office365lib
                                                     // along as well.
                                                     try
                                                     {
-                                                        Exportindividualmeeting(ref service, item, ref its, destination, parentfoler,itemclass, ref error);
+                                                        Exportindividualmeeting(ref service, item, ref props, destination, parentfoler,itemclass, ref error);
                                                     }
                                                     catch (Exception e) { error = e.Message; nErrorcount++; Write_trace("unknown item"); }
 
@@ -482,14 +482,14 @@ namespace office365lib
                     // An empty folder goes straight to its subfolders.
                     if (findResults.TotalCount <= 0)
                     { break; }
-                    PropertySet its = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
+                    PropertySet props = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
 
                     ServiceResponseCollection<GetItemResponse> itemResponses = null;
                     try
                     {
                         // If the batch call throws, itemResponses stays null and the page goes to
                         // Exportonbatchfailure.
-                        itemResponses = service.BindToItems(findResults.Select(item => item.Id), its);
+                        itemResponses = service.BindToItems(findResults.Select(item => item.Id), props);
                     }
                     catch (Exception e)
                     {
@@ -519,19 +519,19 @@ namespace office365lib
                                     // to the .eml export.
                                     if (itemclass.ToLower().Contains("ipm.note"))
                                     {
-                                        Exportindividualnotes(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualnotes(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.appointment"))
                                     {
-                                        Exportindividualappointment(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualappointment(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.contact"))
                                     {
-                                        Exportindividualcontact(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualcontact(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.task"))
                                     {
-                                        Exportindividualtask(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualtask(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                     {
@@ -540,7 +540,7 @@ namespace office365lib
                                         {
                                             // A meeting failure is counted in nErrorcount and its
                                             // message stored in error.
-                                            Exportindividualmeeting(ref service, item, ref its, destination, parentfoler, itemclass, ref error);
+                                            Exportindividualmeeting(ref service, item, ref props, destination, parentfoler, itemclass, ref error);
                                         }
                                         catch (Exception e) { error = e.Message; nErrorcount++; Write_trace("unknown item"); }
 
@@ -666,14 +666,14 @@ namespace office365lib
                     // An empty folder skips to its subfolders.
                     if (findResults.TotalCount <= 0)
                     { break; }
-                    PropertySet its = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
+                    PropertySet props = new PropertySet(ItemSchema.ItemClass, ItemSchema.MimeContent, ItemSchema.Subject, TaskSchema.StartDate, TaskSchema.Owner, TaskSchema.Mileage, ItemSchema.LastModifiedName, TaskSchema.DueDate, TaskSchema.TotalWork, TaskSchema.PercentComplete, TaskSchema.Owner, ItemSchema.LastModifiedName, TaskSchema.Mileage, ItemSchema.ReminderDueBy, ItemSchema.IsReminderSet, ItemSchema.Importance, ItemSchema.Id);
 
                     ServiceResponseCollection<GetItemResponse> itemResponses = null;
                     try
                     {
                         // A throwing batch call leaves itemResponses null, which sends the page to
                         // the failure path.
-                        itemResponses = service.BindToItems(findResults.Select(item => item.Id), its);
+                        itemResponses = service.BindToItems(findResults.Select(item => item.Id), props);
                     }
                     catch (Exception e)
                     {
@@ -702,25 +702,25 @@ namespace office365lib
                                     // entries.
                                     if (itemclass.ToLower().Contains("ipm.note"))
                                     {
-                                        Exportindividualnotes(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualnotes(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.appointment"))
                                     {
-                                        Exportindividualappointment(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualappointment(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.contact"))
                                     {
-                                        Exportindividualcontact(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualcontact(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.task"))
                                     {
-                                        Exportindividualtask(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualtask(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.activity"))
                                     {
                                         // Tested after ipm.task and before ipm.schedule.meeting.
                                         // Any class containing ipm.activity lands here.
-                                        Exportindividualjournal(ref service, item, ref its, destination, parentfoler, ref error);
+                                        Exportindividualjournal(ref service, item, ref props, destination, parentfoler, ref error);
                                     }
                                     else if (itemclass.ToLower().Contains("ipm.schedule.meeting"))
                                     {
@@ -729,7 +729,7 @@ namespace office365lib
                                         {
                                             // A meeting failure increments nErrorcount and sets
                                             // error.
-                                            Exportindividualmeeting(ref service, item, ref its, destination, parentfoler, itemclass, ref error);
+                                            Exportindividualmeeting(ref service, item, ref props, destination, parentfoler, itemclass, ref error);
                                         }
                                         catch (Exception e) { error = e.Message; nErrorcount++; Write_trace("unknown item"); }
 
